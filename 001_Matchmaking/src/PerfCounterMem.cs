@@ -1,0 +1,34 @@
+using UnityEngine;
+
+/// <summary>
+/// Monitoring information about memory size and usage.
+/// All informations are displayed on the screen in OnGUI().
+/// </summary>
+public class PerfCounterMem : PerfCounter
+{
+	/// <summary>
+	/// -1 is shown until a check stores a reading.
+	/// </summary>
+	private float m_Value = -1;
+
+	/// <summary>
+	/// See parent class documentation.
+	/// </summary>
+	protected override void OnInit()
+	{
+	}
+	/// <summary>
+	/// See parent class documentation.
+	/// </summary>
+	protected override void OnCheck()
+	{
+	}
+	/// <summary>
+	/// See parent class documentation.
+	/// </summary>
+	protected override void OnGUIRender()
+	{
+		// Drawn under the base label, inside ServerMonitor's vertical group.
+		GUILayout.Label(m_Value.ToString());
+	}
+}
