@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections;
 using MiveVan;
-using MiveVan.Sip;
 
 [AddComponentMenu("GUI/Frontend/OptionPages/GuiPageOptionsVoiceChat")]
 public class GuiPageOptionsVoiceChat : GuiScreen

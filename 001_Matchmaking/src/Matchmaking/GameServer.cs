@@ -7,8 +7,6 @@ using LitJson;
 using uLobby;
 using uZone;
 
-using TypeFlags = uLink.TypeFlags;
-using NetworkView = uLink.NetworkView;
 using NetworkPlayer = uLink.NetworkPlayer;
 
 namespace Matchmaking

@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using Jboy.Json;
 
 // Singleton
 namespace MiveVan

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Jboy.Json;
 
 namespace MiveVan
 {
