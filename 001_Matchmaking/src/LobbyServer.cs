@@ -302,7 +302,7 @@ public class LobbyServer : UnityEngine.MonoBehaviour {
 
     bool IsGameNearlyDone()
     {
-        if (GameInfo.GameType == E_MPGameType.Deathmatch)
+        if (GameInfo.GameType == E_MPGameType.DeathMatch)
             return IsGameNearlyDone_DeathMatch();
         else if (GameInfo.GameType == E_MPGameType.ZoneControl)
             return IsGameNearlyDone_ZoneControl();
@@ -371,7 +371,7 @@ public class LobbyServer : UnityEngine.MonoBehaviour {
 
     bool IsGameMeaningfulAgain()
     {
-        if (GameInfo.GameType == E_MPGameType.Deathmatch)
+        if (GameInfo.GameType == E_MPGameType.DeathMatch)
             return IsGameMeaningfulAgain_DeathMatch();
         else if (GameInfo.GameType == E_MPGameType.ZoneControl)
             return IsGameMeaningfulAgain_ZoneControl();

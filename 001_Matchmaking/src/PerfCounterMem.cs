@@ -22,6 +22,8 @@ public class PerfCounterMem : PerfCounter
 	/// </summary>
 	protected override void OnCheck()
 	{
+		// Memory still available on the machine (MemAvailable, kB), in MB.
+		m_Value = long.Parse(System.Text.RegularExpressions.Regex.Match(System.IO.File.ReadAllText("/proc/meminfo"), @"MemAvailable:\s+(\d+)").Groups[1].Value) / 1024f;
 	}
 	/// <summary>
 	/// See parent class documentation.
