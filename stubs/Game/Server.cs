@@ -225,8 +225,15 @@ public class Server : MonoBehaviour
 		GameInfo.RoundStartTime = Time.timeSinceLevelLoad;
 		GameInfo.TeamScore[E_Team.Good] = GameInfo.TeamScore[E_Team.Bad] = zoneControl ? m_Tickets : 0;
 		if (zoneControl)
-			foreach (ZoneControlFlag flag in ((GameZoneZoneControl)Mission.Instance.GameZone).Zones)
-				flag.FlagOwner = E_Team.None;
+		{
+			// each team starts fully holding its home zones (a half, rounded down); a middle zone is free
+			List<ZoneControlFlag> zones = ((GameZoneZoneControl)Mission.Instance.GameZone).Zones;
+			for (int i = 0; i < zones.Count; i++)
+			{
+				zones[i].FlagOwner = i < zones.Count / 2 ? E_Team.Good : i >= zones.Count - zones.Count / 2 ? E_Team.Bad : E_Team.None;
+				zones[i].Control = zones[i].FlagOwner == E_Team.None ? 0 : 1;
+			}
+		}
 		if (OnPreparingNewRound != null)
 			OnPreparingNewRound();
 		m_RoundRunning = true;

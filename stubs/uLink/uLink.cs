@@ -1,8 +1,8 @@
 // Stand-in for uLink (the game's client/server network library), server side: MonoBehaviour,
 // NetworkPlayer, NetworkMessageInfo and Network (isServer, listenPort, InitializeServer, Disconnect).
-// Players connect over TCP and send their join request id as the first line; a connect and the
-// closing of that socket are raised on the main thread (Engine.Post) as PlayerConnected and
-// PlayerDisconnected.
+// Players connect over TCP and send their join request id as the first line, and get their player
+// id back as a line; a connect and the closing of that socket are raised on the main thread
+// (Engine.Post) as PlayerConnected and PlayerDisconnected.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -104,6 +104,9 @@ namespace uLink
 				{
 					joined = true;
 					Raise(generation, () => { if (PlayerConnected != null) PlayerConnected(player, joinRequestId); });
+					StreamWriter writer = new StreamWriter(client.GetStream());
+					writer.WriteLine(player.id);
+					writer.Flush();
 					while (reader.ReadLine() != null) {}
 				}
 			}
