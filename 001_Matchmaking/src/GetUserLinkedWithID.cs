@@ -43,7 +43,7 @@ public class GetUserLinkedWithID : DefaultCloudAction
         try
         {
             JsonData data = JsonMapper.ToObject(result);
-            if (data.HasValue("userid"))
+            if (data.ContainsKey("userid"))
             {
                 username = data["userid"].ToString();
             }

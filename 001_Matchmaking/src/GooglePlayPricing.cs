@@ -27,7 +27,7 @@ public class InAppTransactionJournal
 	
 	public int NumCompleteTransactions()
 	{
-		return m_JournalRecs.Length;
+		return m_JournalRecs.Count(id => !string.IsNullOrEmpty(id));
 	}
 	
 	public bool AddCompleteTransaction(string transactionId)
