@@ -499,7 +499,7 @@ public class ConferenceManager : ConferenceManagerI, ConferenceListener
 
 	private bool InitializeEIGCConferenceInterface()
 	{
-		if (!MiveVan.Client.Instance.GetConferenceInterface().Init(EigcSessionManager.Instance))
+		if (!MiveVan.Client.Instance.GetConferenceInterface().Init(this))
 		{
 			EigcLog.Error(Time.timeSinceLevelLoad + ": ConferenceManager::InitializeEIGCConferenceInterface(): Failed to initialize EIGC conference interface");
 			return false;

@@ -284,10 +284,11 @@ namespace MiveVan
         /// <returns>the string value of the property.</returns>
         public string GetProperty(string propertyName)
         {
-            string value = String.Empty;
-            IntPtr buffer = Marshal.StringToHGlobalAuto(value);
+            IntPtr buffer = Marshal.AllocHGlobal(1024);
             NativeInterface.getProperty(propertyName, buffer);
-            return Marshal.PtrToStringAnsi(buffer);
+            string value = Marshal.PtrToStringAnsi(buffer);
+            Marshal.FreeHGlobal(buffer);
+            return value;
         }
 
         /// <summary>

@@ -48,6 +48,9 @@ internal static class NativeInterface
     public delegate void OnInitResponse(ResponseCode code);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate void OnTerminateResponse(ResponseCode code);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void OnMuteConferenceParticipant(uint confId, uint participantId, bool mute, ResponseCode code);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
