@@ -1,11 +1,22 @@
+using System.Collections.Generic;
+using System.Linq;
+using Matchmaking;
 using UnityEngine;
 
 public static partial class Scenes
 {
-	/// <summary>The lobby scene.</summary>
+	/// <summary>
+	/// The lobby scene: declares this machine as the uZone node "local" (host arguments -nodename=
+	/// and -performancefactor= go to it) and the "Lobby" object with the matchmaking service.
+	/// </summary>
 	public static void Lobby(string[] args)
 	{
-		Debug.LogError("the lobby scene is not built yet");
-		Application.Quit();
+		List<string> nodeArgs = args.Where(a => a.StartsWith("-nodename=") || a.StartsWith("-performancefactor=")).ToList();
+		uZone.InstanceManager.AddNode("local", nodeArgs);
+
+		GameObject lobby = new GameObject("Lobby");
+		lobby.SetActive(false);
+		lobby.AddComponent<LobbyLobby>();
+		lobby.SetActive(true);
 	}
 }

@@ -122,11 +122,6 @@ namespace Matchmaking
 
         public GameTypeContext(Configuration cfg)
         {
-            // This development override is replaced by the configured value a few lines later.
-            if (LobbyLobby.IsDevelop)
-                TimeInterval_ServerVisibleInMatchMaking = 0.0f;
-
-
             Cfg = cfg;
 
             DisplayName = Cfg.DisplayName;
@@ -135,6 +130,9 @@ namespace Matchmaking
             MaxPlayersOnServer = cfg.MaxPlayersOnServer;
             ShortcutName = cfg.ShortcutName;
             TimeInterval_ServerVisibleInMatchMaking = cfg.TimeInterval_ServerVisibleInMatchMaking;
+
+            if (LobbyLobby.IsDevelop)
+                TimeInterval_ServerVisibleInMatchMaking = 0.0f;
         }
         
         
