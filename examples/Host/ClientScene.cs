@@ -1,11 +1,129 @@
+using System.Linq;
 using UnityEngine;
 
 public static partial class Scenes
 {
-	/// <summary>The client scene.</summary>
-	public static void Client(string[] args)
+	public const string ClientUserName = "player1";
+
+	/// <summary>
+	/// The client scene: voice chat (VoiceChatManager with VoiceChatCallbacks, the game's Client),
+	/// the local player and one more player (AgentHuman, VoiceSource, VoiceLevelMonitor) with ids
+	/// from the VoiceSourceIDAllocator, and the voice options page. The ClientSceneLog object starts
+	/// voice chat, logs the registration, conferences and first sound levels, shows the options
+	/// page and quits. Returns the log object; a test may drive the scene without it (log = false).
+	/// </summary>
+	public static ClientSceneLog Client(string[] args)
 	{
-		Debug.LogError("the client scene is not built yet");
-		Application.Quit();
+		return BuildClientScene(true);
+	}
+
+	public static ClientSceneLog BuildClientScene(bool log)
+	{
+		CloudUser.instance.userName = ClientUserName;
+
+		GameObject ids = new GameObject("VoiceSourceIDAllocator");
+		ids.SetActive(false);
+		VoiceSourceIDAllocator allocator = ids.AddComponent<VoiceSourceIDAllocator>();
+		allocator.startID = 1000;
+		allocator.endID = 1999;
+		ids.SetActive(true);
+
+		// the account the cloud gives this user for voice chat
+		EigcSessionManager session = EigcSessionManager.Instance;
+		session.SIPUserName = ClientUserName;
+		session.UserPassword = "voice-" + ClientUserName;
+		session.SSRC = allocator.AllocateID();
+
+		GameObject client = new GameObject("Client");
+		client.AddComponent<Client>();
+
+		GameObject voice = new GameObject("VoiceChat");
+		VoiceChatManager voiceChat = voice.AddComponent<VoiceChatManager>();
+		voice.AddComponent<VoiceChatCallbacks>();
+		voiceChat.SessionListener = EigcSessionListenerImpl.Instance;
+
+		AddPlayer("Player", session.SSRC, true, new Vector3(0, 0, 0));
+		AddPlayer("OtherPlayer", allocator.AllocateID(), false, new Vector3(-6, 0, 4));
+
+		GameObject options = new GameObject("OptionsVoiceChat");
+		options.AddComponent<GuiPageOptionsVoiceChat>();
+
+		if (!log)
+			return null;
+		return new GameObject("ClientSceneLog").AddComponent<ClientSceneLog>();
+	}
+
+	static void AddPlayer(string name, uint voiceID, bool owner, Vector3 position)
+	{
+		// the indicator shown above the player while talking (a prefab: an inactive template)
+		GameObject indicator = new GameObject(name + "Indicator");
+		indicator.SetActive(false);
+
+		GameObject player = new GameObject(name);
+		player.SetActive(false);
+		player.transform.position = position;
+		player.AddComponent<AgentHuman>();
+		VoiceSource source = player.AddComponent<VoiceSource>();
+		source.IsOwner = owner;
+		source.ID = voiceID;
+		player.AddComponent<VoiceLevelMonitor>().indicatorIcon = indicator;
+		player.SetActive(true);
+	}
+}
+
+/// <summary>
+/// Drives the client scene for a first look: starts voice chat, shows the options page, walks the
+/// other player past while logging the sound levels and indicators, then ends voice chat and quits.
+/// </summary>
+public class ClientSceneLog : MonoBehaviour
+{
+	public float MaxSeconds = 15;
+	public int LevelFrames = 7;
+
+	bool inConferences;
+	int frames;
+	int loggedLevels;
+
+	void Start()
+	{
+		GuiPageOptionsVoiceChat page = GameObject.Find("OptionsVoiceChat").GetComponent<GuiPageOptionsVoiceChat>();
+		page.Show();
+		VoiceChatManager.Instance.StartVoiceChat();
+	}
+
+	void Update()
+	{
+		VoiceChatManager voiceChat = VoiceChatManager.Instance;
+		if (Time.time > MaxSeconds)
+		{
+			Debug.LogError("client: voice chat did not come up within " + MaxSeconds + " s");
+			Application.Quit();
+			return;
+		}
+		if (++frames == 2)
+			Debug.Log("client: options page: " + string.Join(" | ", GUILayout.Labels));
+		if (frames < 2 || voiceChat == null || !voiceChat.IsConnected || voiceChat.Conference.GetAllConferences().Length < 3)
+			return;
+		if (!inConferences)
+		{
+			inConferences = true;
+			Debug.Log("client: in conferences " + string.Join(", ", voiceChat.Conference.GetAllConferences().Select(c => c.ID.ToString())));
+		}
+
+		foreach (VoiceSource source in voiceChat.Conference.GetAllVoiceSources())
+		{
+			GameObject icon = GameObject.Find(source.name + "Indicator(Clone)");
+			Debug.Log("client: sound level of " + source.name + " #" + source.ID + " at " + source.Position + ": " + source.SoundLevel
+				+ ", indicator at " + icon.transform.position + " scale " + icon.transform.localScale.x.ToString("0.00"));
+		}
+		// the other player walks past, 4 m in front
+		GameObject other = GameObject.Find("OtherPlayer");
+		other.transform.position = other.transform.position + new Vector3(2, 0, 0);
+
+		if (++loggedLevels >= LevelFrames)
+		{
+			voiceChat.EndVoiceChat();
+			Application.Quit();
+		}
 	}
 }

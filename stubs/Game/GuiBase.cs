@@ -274,7 +274,7 @@ public class GuiScreen : MonoBehaviour
 		OnViewDestroy();
 	}
 
-	/// <summary>Draws each shown widget as "name: value" with "(disabled)" where it is.</summary>
+	/// <summary>Draws each shown widget as "name: value" (a label without text: its name), "(disabled)" where it is.</summary>
 	void OnGUI()
 	{
 		if (!IsVisible)
@@ -283,7 +283,8 @@ public class GuiScreen : MonoBehaviour
 		{
 			if (!widget.Visible || widget.Control == null)
 				continue;
-			GUILayout.Label(widget.name + ": " + widget.Control.Describe() + (widget.Control.IsDisabled ? " (disabled)" : ""));
+			string value = widget.Control.Describe();
+			GUILayout.Label(widget.name + (value.Length > 0 ? ": " + value : "") + (widget.Control.IsDisabled ? " (disabled)" : ""));
 		}
 	}
 }
