@@ -145,7 +145,6 @@ public class Server : MonoBehaviour
 	/// </summary>
 	public void StartNewGame(E_MPGameType gameType, bool restartNow)
 	{
-		GetGameTypeShortcutName(gameType);
 		if (m_RoundRunning && !restartNow)
 		{
 			m_NextGameType = gameType;
