@@ -11,11 +11,14 @@ using UnityEngine;
 
 public class GUIBase_Widget
 {
-	public GUIBase_Widget(string name)
+	public GUIBase_Widget(GUIBase_Layout layout, string name)
 	{
+		Layout = layout;
 		this.name = name;
 		Visible = true;
 	}
+
+	public GUIBase_Layout Layout { get; private set; }
 
 	public string name { get; private set; }
 
@@ -55,7 +58,7 @@ public class GUIBase_Layout
 		GUIBase_Widget widget = m_Widgets.Find(w => w.name == name);
 		if (widget == null && mustExist)
 		{
-			widget = new GUIBase_Widget(name);
+			widget = new GUIBase_Widget(this, name);
 			m_Widgets.Add(widget);
 		}
 		return widget;
@@ -68,10 +71,10 @@ public abstract class GUIBase_Control
 
 	public bool IsDisabled { get; set; }
 
-	/// <summary>A player can use it: enabled and shown.</summary>
+	/// <summary>A player can use it: enabled and shown on a shown layout.</summary>
 	protected bool Operable
 	{
-		get { return !IsDisabled && Widget.Visible; }
+		get { return !IsDisabled && Widget.Visible && Widget.Layout.Visible; }
 	}
 
 	internal abstract string Describe();
