@@ -134,7 +134,16 @@ namespace Matchmaking
             Lobby.AddListener(this);
             Lobby.OnPeerConnected += OnPeerConnected;
             Lobby.OnPeerDisconnected += OnPeerDisconnected;
-            Lobby.InitializeLobby(NetUtils.LocalIP, Conf.Port);
+            try
+            {
+                Lobby.InitializeLobby(NetUtils.LocalIP, Conf.Port);
+            }
+            catch (System.Net.Sockets.SocketException e)
+            {
+                LogError("Unable to listen on port " + Conf.Port + ": " + e.Message);
+                Application.Quit();
+                return;
+            }
             Log("Listening for game servers and players at " + GetListeningLobbyAddress());
 
             uZone.InstanceManager.AddListener(gameObject);
