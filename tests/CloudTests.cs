@@ -60,6 +60,9 @@ public class CloudTests
 	{
 		CloudServices cloud = NewService();
 		bool called = false;
+		StringWriter log = new StringWriter();
+		TextWriter console = Console.Out;
+		Console.SetOut(log); // EigcLog's lines tell which OnFailed ran
 
 		GetEigcData unknown = Run(new GetEigcData(new UnigueUserID("bob", "hash-a", "DZ"), j => called = true));
 		IsEigcUserProvisioned wrongHash = Run(new IsEigcUserProvisioned(new UnigueUserID("alice", "hash-b", "DZ"), j => called = true));
@@ -67,12 +70,15 @@ public class CloudTests
 		cloud.latency = 3f;
 		float start = Time.time;
 		ProvisionEigcUser slow = Run(new ProvisionEigcUser(Alice, j => called = true, 1f));
+		Console.SetOut(console);
 
 		Assert.False(called);
 		Assert.Equal(new[] { "unknown user", "wrong password hash", "wrong password hash", "timeout" },
 			new[] { unknown.failInfo, wrongHash.failInfo, wrongPassword.failInfo, slow.failInfo });
 		Assert.All(new DefaultCloudAction[] { unknown, wrongHash, wrongPassword, slow }, a => Assert.Equal(DefaultCloudAction.E_Status.Failed, a.status));
 		Assert.Null(slow.result);
+		foreach (string action in new[] { "GetEigcData", "IsEigcUserProvisioned", "GetEigcPassword", "ProvisionEigcUser" })
+			Assert.Contains(action + "::OnFailed()", log.ToString());
 		Assert.InRange(Time.time - start, 1f, 1.5f);
 	}
 
@@ -85,11 +91,11 @@ public class CloudTests
 
 		Assert.False(provisioned(Alice));
 		Assert.Equal("not provisioned", Run(new GetEigcData(Alice, j => {})).failInfo);
-		Assert.True(Run(new ProvisionEigcUser(Alice, j => {})).isSucceeded);
+		Assert.Equal(DefaultCloudAction.E_Status.Success, Run(new ProvisionEigcUser(Alice, j => {})).status);
 		Assert.True(provisioned(Alice));
 		Assert.False(provisioned(otherGame));
 		Assert.Equal("already provisioned", Run(new ProvisionEigcUser(Alice, j => {})).failInfo);
-		Assert.True(Run(new UnprovisionEigcUser(Alice, j => {})).isSucceeded);
+		Assert.Equal(DefaultCloudAction.E_Status.Success, Run(new UnprovisionEigcUser(Alice, j => {})).status);
 		Assert.False(provisioned(Alice));
 		Assert.Equal("not provisioned", Run(new UnprovisionEigcUser(Alice, j => {})).failInfo);
 		Assert.Equal("not provisioned", Run(new GetEigcPassword(Alice, "hash-a", (j, k, u, r, c) => {}, "k", "u", "r", new uLink.NetworkPlayer(1))).failInfo);

@@ -50,6 +50,7 @@ public class UtilitiesTests
 		Engine.Reset();
 		PlayerPrefs.DeleteKey("inAppTrans#numCompletedInAppTransactions");
 		PlayerPrefs.DeleteKey("inAppTrans#lastRecIdx");
+		PlayerPrefs.Save();
 		InAppTransactionJournal journal = RestartedTransactionJournal();
 		journal.AddCompleteTransaction("GPA.0");
 

@@ -31,7 +31,6 @@ public abstract class DefaultCloudAction
 	public string result { get; private set; }
 	public string failInfo { get; protected set; }
 	public bool isDone { get { return status == E_Status.Success || status == E_Status.Failed; } }
-	public bool isSucceeded { get { return status == E_Status.Success; } }
 
 	protected abstract CloudServices.AsyncOpResult GetCloudAsyncOp();
 
