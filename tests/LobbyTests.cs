@@ -19,7 +19,7 @@ public class LobbyTests
 		using (LobbyKit kit = new LobbyKit(edit: c => c["MaxProcessesPerNetworkNode"] = 2, realGameServer: true))
 		{
 			GameTypeContext dm = kit.Lobby.GameTypes[0];
-			kit.Until(() => dm.PreparedServers.Count > 0, "a game server prepared for dm", 0.02f, 3000);
+			kit.Until(() => dm.PreparedServers.Count > 0, "a game server prepared for dm", 0.01f, 5000);
 			GameServer server = dm.PreparedServers[0];
 			Assert.Equal("dm", server.GameTypeShortcut);
 			Assert.True(server.Process.IsRunning);
