@@ -134,7 +134,7 @@ public class CloudServices
 		});
 	}
 
-	/// <summary>Answers {"userid": name} for the user whose idType (e.g. "FacebookID") is id, or {} when none is.</summary>
+	/// <summary>Answers {"userid": name} for the user whose idType (e.g. "FacebookID") is id, or {} when none is; any account type.</summary>
 	public AsyncOpResult GetUserLinkedWithID(string id, string idType, string accountType, AsyncOpResult.AsyncOpResDelegate onDone)
 	{
 		JsonData data = new JsonData();
