@@ -17,6 +17,8 @@ public static partial class Scenes
 		GameObject lobby = new GameObject("Lobby");
 		lobby.SetActive(false);
 		lobby.AddComponent<LobbyLobby>();
+		WebServer web = lobby.AddComponent<WebServerLobbyStatistics>().GetComponent<WebServer>(); // statistics over HTTP on localhost
+		web.m_Scheme = WebServer.Scheme.HTTP; web.m_Port = int.Parse(args.LastOrDefault(a => a.StartsWith("-httpport="))?.Substring("-httpport=".Length) ?? "8080");
 		lobby.SetActive(true);
 	}
 }
