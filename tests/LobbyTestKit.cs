@@ -142,7 +142,8 @@ public sealed class LobbyKit : IDisposable
 	{
 		LobbyTestPeer p = Peer(false);
 		p.Send("JoinRequest", 1, game, name, name.ToUpper(), rank, premium, false, new[] { "127.0.0.1=20" }, group ?? new string[0]);
-		Until(() => Lobby.Players.Values.Any(e => e.UserName == name), "join request of " + name);
+		// frames of no game time, so no strategy deadline passes while the request is on its way
+		Until(() => Lobby.Players.Values.Any(e => e.UserName == name), "join request of " + name, 0f);
 		return p;
 	}
 
