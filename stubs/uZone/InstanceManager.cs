@@ -98,6 +98,8 @@ namespace uZone
 			info.Environment[InstanceIdVariable] = instance.id;
 			info.Environment[PortVariable] = FreePort().ToString();
 			info.UseShellExecute = false;
+			// the instance has a console of its own, not the lobby's terminal
+			info.RedirectStandardInput = true;
 
 			Process process = new Process { StartInfo = info, EnableRaisingEvents = true };
 			process.Exited += (s, e) => Engine.Post(() =>
