@@ -165,7 +165,8 @@ public class CloudTests
 
 			EIGCResolver async = new GameObject("async").AddComponent<EIGCResolver>();
 			Assert.True(async.ResolveEIGCServerAsync("EIGC.test"));
-			for (int i = 0; i < 500 && async.EIGCServerURIs.Count == 0; ++i)
+			System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+			while (clock.Elapsed.TotalSeconds < 30 && async.EIGCServerURIs.Count == 0)
 			{
 				Engine.Frame(0.02f);
 				System.Threading.Thread.Sleep(10);

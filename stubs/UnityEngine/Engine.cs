@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 
 namespace UnityEngine
 {
@@ -14,7 +13,7 @@ namespace UnityEngine
 	{
 		internal static List<GameObject> s_Objects = new List<GameObject>();
 		static readonly List<Action> s_Queue = new List<Action>();
-		static int s_MainThread = Thread.CurrentThread.ManagedThreadId;
+		static int s_FrameCount;
 
 		/// <summary>True once Application.Quit was called; a host stops running frames then.</summary>
 		public static bool QuitRequested { get; internal set; }
@@ -26,8 +25,6 @@ namespace UnityEngine
 				s_Queue.Add(action);
 		}
 
-		internal static void Later(Action action) { Post(action); }
-
 		/// <summary>Removes every object and resets the clock (a new scene); PlayerPrefs stay.</summary>
 		public static void Reset()
 		{
@@ -36,7 +33,6 @@ namespace UnityEngine
 			s_Objects.Clear();
 			lock (s_Queue)
 				s_Queue.Clear();
-			s_MainThread = Thread.CurrentThread.ManagedThreadId;
 			Time.time = Time.deltaTime = Time.timeSinceLevelLoad = 0;
 			QuitRequested = false;
 			GUILayout.s_Labels.Clear();
@@ -46,7 +42,7 @@ namespace UnityEngine
 		/// <summary>Advances the clock by deltaTime and runs one frame.</summary>
 		public static void Frame(float deltaTime)
 		{
-			s_MainThread = Thread.CurrentThread.ManagedThreadId;
+			s_FrameCount++;
 			Time.deltaTime = deltaTime;
 			Time.time += deltaTime;
 			Time.timeSinceLevelLoad += deltaTime;
@@ -71,7 +67,7 @@ namespace UnityEngine
 					Call(mb, "Update");
 			foreach (MonoBehaviour mb in Behaviours())
 				foreach (Coroutine co in mb.m_Coroutines.ToArray())
-					if (!(co.m_Wait is WaitForEndOfFrame) && Ready(co))
+					if (!(co.m_Wait is WaitForEndOfFrame) && co.m_YieldFrame < s_FrameCount && Ready(co))
 						Step(co);
 			foreach (MonoBehaviour mb in Behaviours())
 				foreach (Coroutine co in mb.m_Coroutines.ToArray())
@@ -82,17 +78,6 @@ namespace UnityEngine
 				if (mb.m_Started && mb.enabled)
 					Call(mb, "OnGUI");
 			GUILayout.s_Labels = new List<string>(GUILayout.s_Frame);
-		}
-
-		/// <summary>Runs frames of deltaTime until Application.Quit or maxSeconds of game time.</summary>
-		public static void Run(float deltaTime, float maxSeconds)
-		{
-			float end = Time.time + maxSeconds;
-			while (!QuitRequested && Time.time < end)
-			{
-				Frame(deltaTime);
-				Thread.Sleep((int)(deltaTime * 1000));
-			}
 		}
 
 		static List<MonoBehaviour> Behaviours()
@@ -146,6 +131,7 @@ namespace UnityEngine
 				if (w != null)
 					w.m_Until = Time.time + w.m_Seconds;
 				co.m_Wait = y;
+				co.m_YieldFrame = s_FrameCount;
 				return;
 			}
 		}
@@ -153,7 +139,6 @@ namespace UnityEngine
 		/// <summary>Calls a method by name (any visibility) with no argument or the given one.</summary>
 		internal static bool Call(Component target, string method, object arg = null)
 		{
-			bool called = false;
 			for (Type t = target.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
 			{
 				foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -179,7 +164,7 @@ namespace UnityEngine
 					return true;
 				}
 			}
-			return called;
+			return false;
 		}
 
 		internal static void Quit()
@@ -219,18 +204,14 @@ namespace UnityEngine
 	{
 		static readonly System.Random s_Random = new System.Random();
 		public static float Range(float min, float max) { return min + (float)s_Random.NextDouble() * (max - min); }
-		public static int Range(int min, int max) { return s_Random.Next(min, max); }
 	}
 
 	public static class Mathf
 	{
 		public static float Min(float a, float b) { return Math.Min(a, b); }
 		public static int Min(int a, int b) { return Math.Min(a, b); }
-		public static float Max(float a, float b) { return Math.Max(a, b); }
 		public static float Clamp(float v, float min, float max) { return Math.Max(min, Math.Min(max, v)); }
 		public static float Clamp01(float v) { return Clamp(v, 0, 1); }
-		public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
-		public static float InverseLerp(float a, float b, float v) { return a == b ? 0 : Clamp01((v - a) / (b - a)); }
 	}
 
 	public class YieldInstruction {}

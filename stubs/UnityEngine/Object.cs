@@ -32,12 +32,11 @@ namespace UnityEngine
 		public override int GetHashCode() { return base.GetHashCode(); }
 		public override string ToString() { return name + " (" + GetType().Name + ")"; }
 
-		public static void Destroy(Object obj) { Destroy(obj, 0); }
-
-		public static void Destroy(Object obj, float delay)
+		/// <summary>Destroys the object at the start of the next frame.</summary>
+		public static void Destroy(Object obj)
 		{
 			if (obj)
-				Engine.Later(() => DestroyImmediate(obj));
+				Engine.Post(() => DestroyImmediate(obj));
 		}
 
 		public static void DestroyImmediate(Object obj)
@@ -116,6 +115,7 @@ namespace UnityEngine
 		internal MonoBehaviour m_Owner;
 		internal string m_Name;
 		internal object m_Wait;
+		internal int m_YieldFrame;
 		internal bool m_Done;
 	}
 
@@ -146,12 +146,6 @@ namespace UnityEngine
 			m_Coroutines.Remove(co);
 		}
 
-		public void StopAllCoroutines()
-		{
-			foreach (Coroutine co in m_Coroutines.ToList())
-				StopCoroutine(co);
-		}
-
 		// an iterator's class is named "<Method>d__N"
 		static string RoutineName(IEnumerator routine)
 		{
@@ -178,7 +172,6 @@ namespace UnityEngine
 
 		public Transform transform { get { return m_Transform; } }
 		public GameObject gameObject { get { return this; } }
-		public bool activeSelf { get { return m_Active; } }
 
 		public static GameObject Find(string name)
 		{
@@ -268,18 +261,9 @@ namespace UnityEngine
 	[AttributeUsage(AttributeTargets.Method)]
 	public class RPC : Attribute {}
 
-	/// <summary>An animation player; the stand-in only records what it was asked to play.</summary>
-	public class Animation : Behaviour
-	{
-		public string playing;
-		public bool Play(string animation) { playing = animation; return true; }
-	}
+	/// <summary>An animation player (no member is called; plays nothing).</summary>
+	public class Animation : Behaviour {}
 
-	/// <summary>An audio player; the stand-in only records its state.</summary>
-	public class AudioSource : Behaviour
-	{
-		public bool isPlaying;
-		public void Play() { isPlaying = true; }
-		public void Stop() { isPlaying = false; }
-	}
+	/// <summary>An audio player (no member is called; plays nothing).</summary>
+	public class AudioSource : Behaviour {}
 }
