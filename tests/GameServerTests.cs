@@ -341,6 +341,10 @@ public class GameServerTests
 		Assert.InRange(int.Parse(labels[at + 3].Replace("Available memory checks : ", "")), 4, 5);
 		float available = long.Parse(Regex.Match(File.ReadAllText("/proc/meminfo"), @"MemAvailable:\s+(\d+)").Groups[1].Value) / 1024f;
 		Assert.InRange(float.Parse(labels[at + 4]), available * 0.9f, available * 1.1f);
+		// 300 ms of busy work before the next check: the reading is above 0
+		for (DateTime end = DateTime.Now.AddMilliseconds(300); DateTime.Now < end; ) {}
+		RunUntil(() => false, 0.05f, 3);
+		Assert.True(float.Parse(GUILayout.Labels[at + 2]) > 0, GUILayout.Labels[at + 2]);
 		Engine.Reset();
 	}
 }

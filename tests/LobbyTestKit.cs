@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -106,7 +107,8 @@ public sealed class LobbyKit : IDisposable
 			uZone.InstanceManager.Program = "/bin/sh";
 			uZone.InstanceManager.ProgramArgs = new[] { "-c", "exec sleep 30" };
 		}
-		Scenes.Lobby(args ?? new[] { "lobby" });
+		// a free statistics port first, so a test's own -httpport= (the last one) wins
+		Scenes.Lobby(new[] { "lobby", "-httpport=" + WebServerTests.FreePort() }.Concat((args ?? new string[0]).Skip(1)).ToArray());
 		Lobby = GameObject.Find("Lobby").GetComponent<LobbyLobby>();
 	}
 
@@ -117,12 +119,16 @@ public sealed class LobbyKit : IDisposable
 
 	public int Port { get { return uLobby.Lobby.listenPort; } }
 
-	/// <summary>Runs frames of dt game seconds (a little real time each for the sockets) until cond holds.</summary>
+	/// <summary>
+	/// Runs frames of dt game seconds (a little real time each for the sockets) until cond holds; after
+	/// maxFrames, frames of no game time while a reply may still be on its way (10 s of real time).
+	/// </summary>
 	public void Until(Func<bool> cond, string what, float dt = 0.02f, int maxFrames = 1500)
 	{
-		for (int i = 0; i < maxFrames; i++)
+		Stopwatch clock = Stopwatch.StartNew();
+		for (int i = 0; i < maxFrames || clock.ElapsedMilliseconds < 10000; i++)
 		{
-			Engine.Frame(dt);
+			Engine.Frame(i < maxFrames ? dt : 0f);
 			if (cond())
 				return;
 			Thread.Sleep(3);

@@ -63,28 +63,41 @@ public class LobbyTests
 			Assert.Equal("-dmdonetime=150", (string)early.Got("LaunchGame")[0][1]);
 			Assert.Same(process, kit.Lobby.GameServers.Values.Single(s => s.Port == 9100).Process);
 			Assert.Empty(stranger.Got("LaunchGame"));
+
+			// a stranger's GameLaunched is not handed to a game type; the lobby keeps matching
+			stranger.Send("GameLaunched", "dm");
+			early.Send("GameLaunched", "dm");
+			GameServer odd = kit.Lobby.GameServers.Values.Single(s => s.Port == 9101);
+			kit.Until(() => kit.Lobby.GameTypes[0].PreparedServers.Count == 1, "the early server prepared");
+			Assert.Null(odd.Context);
+			LobbyTestPeer ann = kit.Player("ann", "dm");
+			LobbyTestPeer bob = kit.Player("bob", "dm");
+			kit.Until(() => Accepted(ann, bob), "both accepted", 0.5f, 30);
+			Assert.Equal(9100, (int)Accept(ann)[2]);
 		}
 	}
 
-	// Job 2: prelaunching fills a node up to its scaled cap; boots that do not finish in 60 s are stopped and replaced.
-	[Fact]
-	public void PrelaunchingKeepsServersStartingWithinTheScaledCapAndDropsStaleBoots()
+	// Job 2: prelaunching fills a node up to its target, within its scaled cap (4 x 0.5); boots that do not finish in 60 s are stopped and replaced.
+	[Theory]
+	[InlineData(3, 2)] // the cap limits
+	[InlineData(1, 1)] // the target limits
+	public void PrelaunchingKeepsServersStartingWithinTheScaledCapAndDropsStaleBoots(int optimal, int expected)
 	{
 		string[] args = { "lobby", "-nodename=half", "-performancefactor=0.5" };
-		using (LobbyKit kit = new LobbyKit(edit: c => { c["OptimalPrelaunchedServersPerNode"] = 3; c["MaxProcessesPerNetworkNode"] = 4; }, args: args))
+		using (LobbyKit kit = new LobbyKit(edit: c => { c["OptimalPrelaunchedServersPerNode"] = optimal; c["MaxProcessesPerNetworkNode"] = 4; }, args: args))
 		{
 			NetworkNodeMachine node = null;
-			kit.Until(() => kit.Lobby.IdToNodeMap.TryGetValue("local", out node) && node.RunningProcesses.Count == 2, "two running processes");
+			kit.Until(() => kit.Lobby.IdToNodeMap.TryGetValue("local", out node) && node.RunningProcesses.Count == expected, "running processes");
 			Assert.Equal("half", node.NodeName);
 			Assert.Equal(2, node.MaxProcessCount);
 			for (int i = 0; i < 20; i++)
 				Engine.Frame(0.02f);
-			Assert.Equal(2, kit.Lobby.RemoteProcesses.Count);
+			Assert.Equal(expected, kit.Lobby.RemoteProcesses.Count);
 
 			List<RemoteProcess> first = kit.Lobby.RemoteProcesses.ToList();
 			Engine.Frame(61);
 			Assert.All(first, p => Assert.False(p.IsRunning));
-			kit.Until(() => kit.Lobby.RemoteProcesses.Count == 2 && !kit.Lobby.RemoteProcesses.Intersect(first).Any() && node.RunningProcesses.Count == 2, "stopped boots replaced");
+			kit.Until(() => kit.Lobby.RemoteProcesses.Count == expected && !kit.Lobby.RemoteProcesses.Intersect(first).Any() && node.RunningProcesses.Count == expected, "stopped boots replaced");
 		}
 	}
 

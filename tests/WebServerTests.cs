@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -163,7 +164,7 @@ public class WebServerTests
 		// without frames a SYNC request stays queued; the next Update answers it on the main thread
 		Task<HttpResponseMessage> sync = Http.GetAsync(url + "/main");
 		Assert.False(sync.Wait(500));
-		for (int i = 0; i < 100 && !sync.Wait(10); i++)
+		for (Stopwatch clock = Stopwatch.StartNew(); clock.ElapsedMilliseconds < 10000 && !sync.Wait(10); )
 			Engine.Frame(0.02f);
 		Assert.Equal("{\"thread\":\"" + Thread.CurrentThread.ManagedThreadId + "\"}", Body(sync.Result));
 

@@ -45,7 +45,7 @@ namespace uLink
 		public static void InitializeServer(int maxConnections, int port)
 		{
 			Disconnect();
-			TcpListener listener = new TcpListener(IPAddress.Any, port);
+			TcpListener listener = new TcpListener(IPAddress.Loopback, port);
 			listener.Start();
 			s_Listener = listener;
 			listenPort = ((IPEndPoint)listener.LocalEndpoint).Port;

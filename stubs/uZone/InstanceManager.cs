@@ -42,7 +42,6 @@ namespace uZone
 		public string id;
 		public int requestId;
 		public string ip;
-		public string type;
 	}
 
 	public static class InstanceManager
@@ -89,7 +88,7 @@ namespace uZone
 				throw new Exceptions.ServerException("unknown node: " + nodeId);
 
 			int requestId = ++s_LastRequestId;
-			GameInstance instance = new GameInstance { id = "instance-" + requestId, requestId = requestId, ip = "127.0.0.1", type = type };
+			GameInstance instance = new GameInstance { id = "instance-" + requestId, requestId = requestId, ip = "127.0.0.1" };
 
 			ProcessStartInfo info = StartInfo();
 			info.ArgumentList.Add(type);

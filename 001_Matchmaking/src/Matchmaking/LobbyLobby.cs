@@ -349,6 +349,11 @@ namespace Matchmaking
             GameServer server = FindServer(info, "GameLaunched");
             if (server == null)
                 return;
+            if (server.Process == null)
+            {
+                LogWarning("GameLaunched from a server of no process the lobby started: " + info.sender);
+                return;
+            }
 
             server.GameLaunched(description);
             GameTypeContext context = GameTypes.Find(e => e.IsOfMyType(server));
