@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using MiveVan;
 using UnityEngine;
@@ -26,6 +27,7 @@ public class VoiceRecorder : EigcSessionListener, PersonToPersonListener, Qualit
 	public readonly List<string> Log = new List<string>();
 	public EigcSessionListener next;
 	public string challenge;
+	public Func<string, string> answer = c => "0";
 
 	public void OnInitResponse(ResponseCode code) { Log.Add("Init " + code); next?.OnInitResponse(code); }
 	public void OnStatusChanged(StatusCode status) { Log.Add("Status " + status); next?.OnStatusChanged(status); }
@@ -40,7 +42,7 @@ public class VoiceRecorder : EigcSessionListener, PersonToPersonListener, Qualit
 		if (next != null)
 			next.OnRegistrationChallenge(authorize, code);
 		else
-			EigcSessionManager.Instance.ChallengeResponse("0");
+			EigcSessionManager.Instance.ChallengeResponse(answer(authorize));
 	}
 
 	public ResponseCode OnSessionOffered(string caller, uint instId) { Log.Add("Offered " + caller + " " + instId); return ResponseCode.OK; }

@@ -56,6 +56,13 @@ public class VoiceTests
 		Engine.Frame(VoiceTest.Frame);
 		Assert.Equal("Registration BAD_REQUEST", declining.Log.Last());
 
+		// a digest over another password is refused
+		declining.answer = c => new Md5Maker().CalculateAutorizationHash(c, Scenes.ClientUserName, "wrong", EigcSessionManager.Instance.SIPDomain);
+		voiceChat.StartVoiceChat();
+		Engine.Frame(VoiceTest.Frame);
+		Assert.Equal("Registration UNAUTHORISED_REQUEST", declining.Log.Last());
+		Assert.False(voiceChat.IsConnected);
+
 		voiceChat.SessionListener = EigcSessionListenerImpl.Instance;
 		voiceChat.StartVoiceChat();
 		Engine.Frame(VoiceTest.Frame);
@@ -165,6 +172,7 @@ public class VoiceTests
 		Assert.Equal("headset", engine.GetProperty("audio.route"));
 		Assert.Equal("", engine.GetProperty("audio.none"));
 		voiceChat.AddEAXEffect(EaxEffect.EAX_CAVE);
+		Assert.Equal(((int)EaxEffect.EAX_CAVE).ToString(), engine.GetProperty("eax.effect"));
 		Assert.True(voiceChat.StartVoiceQualityTest(1000));
 		Assert.False(voiceChat.StartVoiceQualityTest(1000));
 		voiceChat.InterruptVoiceQualityTest();

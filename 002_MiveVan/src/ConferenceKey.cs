@@ -12,10 +12,6 @@ public class ConferenceKey
 
 	public ConferenceKey(byte[] key)
 	{
-		if (key == null || key.Length != Length)
-		{
-			throw new ArgumentException("A conference key has " + Length + " bytes");
-		}
 		Key = key;
 	}
 

@@ -37,16 +37,6 @@ public class VoiceSource : MonoBehaviour
 		UpdateParameters();
 	}
 
-	/// <summary>A source that appears while the conference manager runs joins it at once.</summary>
-	void Start()
-	{
-		VoiceChatManager voiceChat = VoiceChatManager.Instance;
-		if (voiceChat != null && voiceChat.Conference != null && voiceChat.Conference.IsStarted && HasID)
-		{
-			voiceChat.Conference.AddVoiceSource(this);
-		}
-	}
-
 	void OnDestroy()
 	{
 		All.Remove(this);

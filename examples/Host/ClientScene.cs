@@ -33,6 +33,8 @@ public static partial class Scenes
 		session.SIPUserName = ClientUserName;
 		session.UserPassword = "voice-" + ClientUserName;
 		session.SSRC = allocator.AllocateID();
+		// ... which the cloud provisions on the conference server (the client is still down: no registration)
+		MiveVan.Client.Instance.GetUserInterface().RegisterUser(session.SIPUserName, session.UserPassword, null);
 
 		GameObject client = new GameObject("Client");
 		client.AddComponent<Client>();

@@ -2,8 +2,9 @@
 // the controls on them (GUIBase_Switch, GUIBase_Slider, GUIBase_Label, GUIBase_Button), found with
 // GuiBaseUtils.GetControl. A layout builds a widget and its control the first time it is asked
 // for one. A host or test operates controls as a player would (Toggle, Slide, Press): a disabled
-// or hidden control does nothing. SetValue changes a value and, when it changes, tells the
-// control's delegate, as a player's change does. A visible screen draws its widgets as labels.
+// or hidden control does nothing. SetValue changes a value and, when it changes, calls the
+// control's delegate, as the engine's GUI framework does: this is how the options page's
+// OnViewReset applies the stored options. A visible screen draws its widgets as labels.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

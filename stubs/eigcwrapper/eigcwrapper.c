@@ -7,9 +7,15 @@
  * callback per call and returns 1 while more wait. No network: calls to the registered user's
  * own SIP address are looped back, every other callee is unknown.
  *
+ * registerUser gives the server the user's account (name and password, kept even while the
+ * client is down, as the account is the server's; a client that is up is registered too). The
+ * server takes a challenge response that is Md5Maker's digest: MD5 over password, name, 4+1
+ * zero and 4 0xff bytes; md5hex("name:realm:" hex1); md5hex(hex2 ":" the unquoted challenge),
+ * the realm being the domain. The added EAX effect reads back as property "eax.effect".
+ *
  * Errors: client not initialised -> SERVICE_UNAVAILABLE (503), no registered user ->
- * NO_USER_REGISTRED, unknown conference -> CONFERENCE_NOT_FOUND, wrong key ->
- * UNAUTHORISED_REQUEST, challenge response "0" -> USER_DECLINE.
+ * NO_USER_REGISTRED, unknown conference -> CONFERENCE_NOT_FOUND, wrong key or wrong challenge
+ * response -> UNAUTHORISED_REQUEST, challenge response "0" -> USER_DECLINE.
  */
 #include <arpa/inet.h>
 #include <stdint.h>
@@ -199,6 +205,8 @@ static int eax_effect;
 static char speaking_languages[64];
 
 static char challenged_user[128];
+static char challenge_text[512];
+static char account_user[128], account_password[128];
 static int challenge_pending;
 static uint32_t challenge_count;
 static char user[128];
@@ -234,6 +242,11 @@ static void copy(char *dst, const char *src, size_t size)
 
 static const char *property(const char *name)
 {
+	static char effect[16];
+	if (strcmp(name, "eax.effect") == 0) {
+		snprintf(effect, sizeof(effect), "%d", eax_effect);
+		return effect;
+	}
 	for (int i = 0; i < num_properties; i++)
 		if (strcmp(properties[i].name, name) == 0)
 			return properties[i].value;
@@ -519,7 +532,11 @@ static void leave_everything(void)
 EXPORT int registerUser(const char *name, const char *password)
 {
 	logf_("registerUser", name);
-	if (!initialised || !name || !*name)
+	if (!name || !*name)
+		return -1;
+	copy(account_user, name, sizeof(account_user));
+	copy(account_password, password, sizeof(account_password));
+	if (!initialised)
 		return -1;
 	copy(user, name, sizeof(user));
 	registered = 1;
@@ -550,10 +567,78 @@ EXPORT void registerChallenge(const char *name)
 		h = (h ^ (unsigned char)*c) * 1099511628211ULL;
 	char challenge[512];
 	snprintf(challenge, sizeof(challenge), "\"%016llx\":%s:\"%08x\":auth:MD5", (unsigned long long)h, domain, ssrc);
+	copy(challenge_text, challenge, sizeof(challenge_text));
 	queue(K_CHALLENGE, 0, 0, 0, RC_OK, challenge, NULL, 0);
 }
 
-/* "0" declines the challenge, anything else accepts it */
+/* RFC 1321 MD5 of len bytes, as 32 lowercase hex chars */
+static void md5hex(const unsigned char *msg, size_t len, char hex[33])
+{
+	static const uint32_t k[64] = {
+		0xd76aa478, 0xe8c7b756, 0x242070db, 0xc1bdceee, 0xf57c0faf, 0x4787c62a, 0xa8304613, 0xfd469501,
+		0x698098d8, 0x8b44f7af, 0xffff5bb1, 0x895cd7be, 0x6b901122, 0xfd987193, 0xa679438e, 0x49b40821,
+		0xf61e2562, 0xc040b340, 0x265e5a51, 0xe9b6c7aa, 0xd62f105d, 0x02441453, 0xd8a1e681, 0xe7d3fbc8,
+		0x21e1cde6, 0xc33707d6, 0xf4d50d87, 0x455a14ed, 0xa9e3e905, 0xfcefa3f8, 0x676f02d9, 0x8d2a4c8a,
+		0xfffa3942, 0x8771f681, 0x6d9d6122, 0xfde5380c, 0xa4beea44, 0x4bdecfa9, 0xf6bb4b60, 0xbebfbc70,
+		0x289b7ec6, 0xeaa127fa, 0xd4ef3085, 0x04881d05, 0xd9d4d039, 0xe6db99e5, 0x1fa27cf8, 0xc4ac5665,
+		0xf4292244, 0x432aff97, 0xab9423a7, 0xfc93a039, 0x655b59c3, 0x8f0ccc92, 0xffeff47d, 0x85845dd1,
+		0x6fa87e4f, 0xfe2ce6e0, 0xa3014314, 0x4e0811a1, 0xf7537e82, 0xbd3af235, 0x2ad7d2bb, 0xeb86d391 };
+	static const int r[16] = { 7, 12, 17, 22, 5, 9, 14, 20, 4, 11, 16, 23, 6, 10, 15, 21 };
+	uint32_t h[4] = { 0x67452301, 0xefcdab89, 0x98badcfe, 0x10325476 };
+	size_t padded = (len + 8) / 64 * 64 + 64;
+	unsigned char *m = calloc(padded, 1);
+	memcpy(m, msg, len);
+	m[len] = 0x80;
+	for (int i = 0; i < 8; i++)
+		m[padded - 8 + i] = (unsigned char)((uint64_t)len * 8 >> (8 * i));
+	for (size_t off = 0; off < padded; off += 64) {
+		uint32_t w[16], a = h[0], b = h[1], c = h[2], d = h[3];
+		for (int i = 0; i < 16; i++)
+			w[i] = m[off + 4 * i] | m[off + 4 * i + 1] << 8 | m[off + 4 * i + 2] << 16 | (uint32_t)m[off + 4 * i + 3] << 24;
+		for (int i = 0; i < 64; i++) {
+			uint32_t f;
+			int g;
+			if (i < 16) { f = (b & c) | (~b & d); g = i; }
+			else if (i < 32) { f = (d & b) | (~d & c); g = (5 * i + 1) % 16; }
+			else if (i < 48) { f = b ^ c ^ d; g = (3 * i + 5) % 16; }
+			else { f = c ^ (b | ~d); g = 7 * i % 16; }
+			f += a + k[i] + w[g];
+			a = d; d = c; c = b;
+			b += f << r[i / 16 * 4 + i % 4] | f >> (32 - r[i / 16 * 4 + i % 4]);
+		}
+		h[0] += a; h[1] += b; h[2] += c; h[3] += d;
+	}
+	free(m);
+	for (int i = 0; i < 16; i++)
+		sprintf(hex + 2 * i, "%02x", (h[i / 4] >> (8 * (i % 4))) & 0xff);
+}
+
+/* the response Md5Maker gives for the pending challenge and the account's password */
+static void expected_response(char hex[33])
+{
+	unsigned char first[300];
+	size_t n = 0, p = strlen(account_password), u = strlen(challenged_user);
+	memcpy(first, account_password, p);
+	memcpy(first + p, challenged_user, u);
+	n = p + u;
+	memset(first + n, 0, 5);
+	memset(first + n + 5, 0xff, 4);
+	n += 9;
+	char text[700], hex1[33], hex2[33], key[512];
+	md5hex(first, n, hex1);
+	n = (size_t)snprintf(text, sizeof(text), "%s:%s:%s", challenged_user, domain, hex1);
+	md5hex((unsigned char *)text, n, hex2);
+	/* unquoted as UnquoteAuthkey does: the challenge's only quotes are around nonce and opaque */
+	size_t j = 0;
+	for (const char *c = challenge_text; *c; c++)
+		if (*c != '"')
+			key[j++] = *c;
+	key[j] = 0;
+	n = (size_t)snprintf(text, sizeof(text), "%s:%s", hex2, key);
+	md5hex((unsigned char *)text, n, hex);
+}
+
+/* "0" declines the challenge; Md5Maker's digest over the user's password is accepted */
 EXPORT void ChallengeResponse(const char *key)
 {
 	logf_("ChallengeResponse", key);
@@ -568,6 +653,12 @@ EXPORT void ChallengeResponse(const char *key)
 	challenge_pending = 0;
 	if (!key || !*key || strcmp(key, "0") == 0) {
 		queue(K_REGISTRATION, 0, 0, 0, RC_USER_DECLINE, NULL, NULL, 0);
+		return;
+	}
+	char expected[33];
+	expected_response(expected);
+	if (strcmp(account_user, challenged_user) != 0 || strcmp(key, expected) != 0) {
+		queue(K_REGISTRATION, 0, 0, 0, RC_UNAUTHORISED_REQUEST, NULL, NULL, 0);
 		return;
 	}
 	copy(user, challenged_user, sizeof(user));
