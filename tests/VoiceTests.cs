@@ -57,7 +57,7 @@ public class VoiceTests
 		Assert.Equal("Registration BAD_REQUEST", declining.Log.Last());
 
 		// a digest over another password is refused
-		declining.answer = c => new Md5Maker().CalculateAutorizationHash(c, Scenes.ClientUserName, "wrong", EigcSessionManager.Instance.SIPDomain);
+		declining.answer = c => new Md5Maker().CalculateAutorizationHash(c, EigcSessionManager.Instance.SIPUserName, "wrong", EigcSessionManager.Instance.SIPDomain);
 		voiceChat.StartVoiceChat();
 		Engine.Frame(VoiceTest.Frame);
 		Assert.Equal("Registration UNAUTHORISED_REQUEST", declining.Log.Last());
@@ -194,7 +194,7 @@ public class VoiceTests
 		VoiceRecorder rec = new VoiceRecorder();
 		PersonToPersonInterface p2p = engine.GetPerson2PersonInterface();
 		p2p.Init(rec);
-		uint call = p2p.StartSession("sip:" + Scenes.ClientUserName + "@localhost");
+		uint call = p2p.StartSession("sip:" + EigcSessionManager.Instance.SIPUserName + "@localhost");
 		uint stranger = p2p.StartSession("sip:nobody@localhost");
 		Engine.Frame(VoiceTest.Frame);
 		uint offered = uint.Parse(rec.Log[1].Split(' ').Last());
@@ -202,13 +202,13 @@ public class VoiceTests
 		p2p.MuteTx(call, true);
 		p2p.CloseSession(call);
 		QualityOfServiceInterface qos = engine.GetQualityOfServiceInterface();
-		qos.Init("sip:" + Scenes.ClientUserName + "@localhost", rec);
+		qos.Init("sip:" + EigcSessionManager.Instance.SIPUserName + "@localhost", rec);
 		qos.Setup(0, "127.0.0.1", 7000, QoSTransport.UDP, rec);
 		qos.Hangup(0);
 		qos.Hangup(0);
 		Engine.Frame(VoiceTest.Frame);
 		Assert.Equal(new[] {
-			"Start " + call + " P2P_RINGING RINGING", "Offered sip:player1@localhost " + offered, "Start " + stranger + " P2P_FAILED USER_NOT_FOUND",
+			"Start " + call + " P2P_RINGING RINGING", "Offered sip:" + EigcSessionManager.Instance.SIPUserName + "@localhost " + offered, "Start " + stranger + " P2P_FAILED USER_NOT_FOUND",
 			"Start " + call + " P2P_ACCEPTED OK", "MuteTx " + call + " True OK", "SessionTerminated " + offered,
 			"QosSetup 0 127.0.0.1:7000", "QosNotify 0 10", "QosTerminated 0", "QosError 0 404" }, rec.Log);
 	}

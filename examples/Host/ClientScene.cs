@@ -4,6 +4,8 @@ using UnityEngine;
 public static partial class Scenes
 {
 	public const string ClientUserName = "player1";
+	public const string ClientPasswordHash = "hash-player1";
+	public const string ClientProductID = "voice";
 
 	/// <summary>
 	/// The client scene: voice chat (VoiceChatManager with VoiceChatCallbacks, the game's Client),
@@ -28,13 +30,15 @@ public static partial class Scenes
 		allocator.endID = 1999;
 		ids.SetActive(true);
 
-		// the account the cloud gives this user for voice chat
+		// the voice-chat account the cloud provisions for this user (on the conference server too)
+		CloudServices cloud = CloudServices.GetInstance();
+		cloud.AddUser(ClientUserName, ClientPasswordHash);
+		cloud.ProvisionEigcUser(ClientUserName, ClientProductID, ClientPasswordHash, null);
+		LitJson.JsonData account = LitJson.JsonMapper.ToObject(cloud.GetEigcPassword(ClientUserName, ClientProductID, ClientPasswordHash, null).result);
 		EigcSessionManager session = EigcSessionManager.Instance;
-		session.SIPUserName = ClientUserName;
-		session.UserPassword = "voice-" + ClientUserName;
+		session.SIPUserName = (string)account["username"];
+		session.UserPassword = (string)account["password"];
 		session.SSRC = allocator.AllocateID();
-		// ... which the cloud provisions on the conference server (the client is still down: no registration)
-		MiveVan.Client.Instance.GetUserInterface().RegisterUser(session.SIPUserName, session.UserPassword, null);
 
 		GameObject client = new GameObject("Client");
 		client.AddComponent<Client>();

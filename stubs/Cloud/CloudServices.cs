@@ -1,10 +1,12 @@
 // Stand-in for the game's cloud service (CloudServices): the six account calls the voice-chat
 // actions make, each answering a JSON text from an in-memory store of users that a host or test
 // fills (AddUser, LinkID). A user may hold one voice-chat (EIGC) account per product, made by
-// ProvisionEigcUser with its own user name and a fresh random password. Every call checks the
+// ProvisionEigcUser with its own user name and a fresh random password and given to the
+// conference server (the native voice stand-in, libeigcwrapper). Every call checks the
 // user name and password hash; the answer arrives `latency` seconds of game time after the call.
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using LitJson;
 
 public class CloudServices
@@ -53,6 +55,10 @@ public class CloudServices
 		public Dictionary<string, string[]> eigcAccounts = new Dictionary<string, string[]>(); // productID -> { user, password }
 	}
 
+	/// <summary>Gives the voice-chat (EIGC) conference server, the native stand-in, a new account.</summary>
+	[DllImport("eigcwrapper")]
+	static extern void provisionAccount(string name, string password);
+
 	static CloudServices s_Instance;
 	readonly Dictionary<string, User> m_Users = new Dictionary<string, User>();
 
@@ -96,6 +102,7 @@ public class CloudServices
 				return Answer(false, "already provisioned");
 			string[] account = { productID + "_" + userName, Guid.NewGuid().ToString("N").Substring(0, 16) };
 			user.eigcAccounts[productID] = account;
+			provisionAccount(account[0], account[1]);
 			JsonData data = Json("provisioned", true);
 			data["username"] = account[0];
 			return Answer(true, data);

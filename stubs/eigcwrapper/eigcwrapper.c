@@ -7,11 +7,11 @@
  * callback per call and returns 1 while more wait. No network: calls to the registered user's
  * own SIP address are looped back, every other callee is unknown.
  *
- * registerUser gives the server the user's account (name and password, kept even while the
- * client is down, as the account is the server's; a client that is up is registered too). The
- * server takes a challenge response that is Md5Maker's digest: MD5 over password, name, 4+1
- * zero and 4 0xff bytes; md5hex("name:realm:" hex1); md5hex(hex2 ":" the unquoted challenge),
- * the realm being the domain. The added EAX effect reads back as property "eax.effect".
+ * The server's accounts (name and password) are provisioned by the cloud (provisionAccount,
+ * called by the cloud stand-in) and kept while clients come and go. The server takes a challenge
+ * response that is Md5Maker's digest for the account: MD5 over password, name, 4+1 zero and 4
+ * 0xff bytes; md5hex("name:realm:" hex1); md5hex(hex2 ":" the unquoted challenge), the realm
+ * being the domain. The added EAX effect reads back as property "eax.effect".
  *
  * Errors: client not initialised -> SERVICE_UNAVAILABLE (503), no registered user ->
  * NO_USER_REGISTRED, unknown conference -> CONFERENCE_NOT_FOUND, wrong key or wrong challenge
@@ -206,7 +206,10 @@ static char speaking_languages[64];
 
 static char challenged_user[128];
 static char challenge_text[512];
-static char account_user[128], account_password[128];
+/* the server's accounts, provisioned by the cloud */
+#define MAX_ACCOUNTS 64
+static char account_names[MAX_ACCOUNTS][128], account_passwords[MAX_ACCOUNTS][128];
+static int num_accounts;
 static int challenge_pending;
 static uint32_t challenge_count;
 static char user[128];
@@ -532,11 +535,7 @@ static void leave_everything(void)
 EXPORT int registerUser(const char *name, const char *password)
 {
 	logf_("registerUser", name);
-	if (!name || !*name)
-		return -1;
-	copy(account_user, name, sizeof(account_user));
-	copy(account_password, password, sizeof(account_password));
-	if (!initialised)
+	if (!initialised || !name || !*name)
 		return -1;
 	copy(user, name, sizeof(user));
 	registered = 1;
@@ -613,12 +612,26 @@ static void md5hex(const unsigned char *msg, size_t len, char hex[33])
 		sprintf(hex + 2 * i, "%02x", (h[i / 4] >> (8 * (i % 4))) & 0xff);
 }
 
+/* the cloud provisions an account (a known name gets the new password) */
+EXPORT void provisionAccount(const char *name, const char *password)
+{
+	int i = 0;
+	while (i < num_accounts && strcmp(account_names[i], name) != 0)
+		i++;
+	if (i == MAX_ACCOUNTS)
+		return;
+	if (i == num_accounts)
+		num_accounts++;
+	copy(account_names[i], name, sizeof(account_names[i]));
+	copy(account_passwords[i], password, sizeof(account_passwords[i]));
+}
+
 /* the response Md5Maker gives for the pending challenge and the account's password */
-static void expected_response(char hex[33])
+static void expected_response(const char *password, char hex[33])
 {
 	unsigned char first[300];
-	size_t n = 0, p = strlen(account_password), u = strlen(challenged_user);
-	memcpy(first, account_password, p);
+	size_t n = 0, p = strlen(password), u = strlen(challenged_user);
+	memcpy(first, password, p);
 	memcpy(first + p, challenged_user, u);
 	n = p + u;
 	memset(first + n, 0, 5);
@@ -655,9 +668,13 @@ EXPORT void ChallengeResponse(const char *key)
 		queue(K_REGISTRATION, 0, 0, 0, RC_USER_DECLINE, NULL, NULL, 0);
 		return;
 	}
-	char expected[33];
-	expected_response(expected);
-	if (strcmp(account_user, challenged_user) != 0 || strcmp(key, expected) != 0) {
+	int i = 0;
+	while (i < num_accounts && strcmp(account_names[i], challenged_user) != 0)
+		i++;
+	char expected[33] = "";
+	if (i < num_accounts)
+		expected_response(account_passwords[i], expected);
+	if (i == num_accounts || strcmp(key, expected) != 0) {
 		queue(K_REGISTRATION, 0, 0, 0, RC_UNAUTHORISED_REQUEST, NULL, NULL, 0);
 		return;
 	}
