@@ -321,7 +321,7 @@ public class GameServerTests
 		string[] answers = output.ToString().Split('\n');
 		Assert.Equal("Switching ...", answers[0]);
 		Assert.Equal(" This command will change server gametype. ", answers[1]); // "ZC" is not a mode
-		Assert.Contains("Unknown command 'kick'. Commands: gametype", output.ToString());
+		Assert.Contains("Unknown command 'kick'.\n" + new ConsoleCmdServerType().GetHelpString(), output.ToString());
 		Assert.Equal(E_MPGameType.DeathMatch, Server.Instance.GameInfo.GameType);
 		Engine.Reset();
 	}

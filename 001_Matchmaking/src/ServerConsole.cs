@@ -14,7 +14,7 @@ public class ServerConsole
 	}
 
 	/// <summary>
-	/// Returns the command's answer, null for an empty line, or the list of commands for an unknown one.
+	/// Returns the command's answer, null for an empty line, or the commands' help texts for an unknown one.
 	/// </summary>
 	public string Execute(string line)
 	{
@@ -22,14 +22,14 @@ public class ServerConsole
 		if (words.Length == 0)
 			return null;
 
-		string names = "";
+		string help = "";
 		foreach (ConsoleCmdBase cmd in m_Commands)
 		{
 			if (string.Equals(cmd.GetCmdName(), words[0], StringComparison.OrdinalIgnoreCase))
 				return cmd.ProceedCommand(words);
-			names += " " + cmd.GetCmdName().ToLowerInvariant();
+			help += "\n" + cmd.GetHelpString();
 		}
 
-		return "Unknown command '" + words[0] + "'. Commands:" + names;
+		return "Unknown command '" + words[0] + "'." + help;
 	}
 }
