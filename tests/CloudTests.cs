@@ -9,7 +9,7 @@ using Xunit;
 
 public class CloudTests
 {
-	static readonly UnigueUserID Alice = new UnigueUserID("alice", "hash-a", "DZ");
+	static readonly UnigueUserID Alice = new UnigueUserID("alice", "hash-a", "game");
 
 	static CloudServices NewService()
 	{
@@ -42,16 +42,16 @@ public class CloudTests
 		IsEigcUserProvisioned query = Run(new IsEigcUserProvisioned(Alice, answers.Add));
 		object[] handedBack = null;
 		GetEigcPassword password = Run(new GetEigcPassword(Alice, "hash-a", (json, key, user, realm, client) => handedBack = new object[] { json, key, user, realm, client },
-			"\"nonce\":x", "DZ_alice", "eigc.localhost", new uLink.NetworkPlayer(7)));
+			"\"nonce\":x", "game_alice", "eigc.localhost", new uLink.NetworkPlayer(7)));
 		UnprovisionEigcUser unprovision = Run(new UnprovisionEigcUser(Alice, answers.Add));
 
 		foreach (DefaultCloudAction a in new DefaultCloudAction[] { provision, data, query, password, unprovision })
 			Assert.Equal(DefaultCloudAction.E_Status.Success, a.status);
 		Assert.Equal(new[] { provision.result, data.result, query.result, unprovision.result }, answers);
-		Assert.Equal("DZ_alice", (string)JsonMapper.ToObject(data.result)["username"]);
+		Assert.Equal("game_alice", (string)JsonMapper.ToObject(data.result)["username"]);
 		Assert.True((bool)JsonMapper.ToObject(query.result)["provisioned"]);
 		Assert.False((bool)JsonMapper.ToObject(unprovision.result)["provisioned"]);
-		Assert.Equal(new object[] { password.result, "\"nonce\":x", "DZ_alice", "eigc.localhost", new uLink.NetworkPlayer(7) }, handedBack);
+		Assert.Equal(new object[] { password.result, "\"nonce\":x", "game_alice", "eigc.localhost", new uLink.NetworkPlayer(7) }, handedBack);
 		Assert.Equal(16, ((string)JsonMapper.ToObject(password.result)["password"]).Length);
 	}
 
@@ -64,8 +64,8 @@ public class CloudTests
 		TextWriter console = Console.Out;
 		Console.SetOut(log); // EigcLog's lines tell which OnFailed ran
 
-		GetEigcData unknown = Run(new GetEigcData(new UnigueUserID("bob", "hash-a", "DZ"), j => called = true));
-		IsEigcUserProvisioned wrongHash = Run(new IsEigcUserProvisioned(new UnigueUserID("alice", "hash-b", "DZ"), j => called = true));
+		GetEigcData unknown = Run(new GetEigcData(new UnigueUserID("bob", "hash-a", "game"), j => called = true));
+		IsEigcUserProvisioned wrongHash = Run(new IsEigcUserProvisioned(new UnigueUserID("alice", "hash-b", "game"), j => called = true));
 		GetEigcPassword wrongPassword = Run(new GetEigcPassword(Alice, "hash-b", (j, k, u, r, c) => called = true, "k", "u", "r", new uLink.NetworkPlayer(1)));
 		cloud.latency = 3f;
 		float start = Time.time;
