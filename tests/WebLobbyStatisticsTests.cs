@@ -1,6 +1,10 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
 using LitJson;
 using Matchmaking;
 using Xunit;
@@ -92,6 +96,16 @@ public class WebLobbyStatisticsTests
 			}
 			// a POST creates in the collection only: there is no POST route for an item
 			Assert.Equal(HttpStatusCode.NotFound, WebServerTests.Send("POST", url + "/registry").StatusCode);
+
+			// a POST without a body (no Content-Length) gets its answer from the listener; the statistics go on answering
+			Uri uri = new Uri(url);
+			using (TcpClient raw = new TcpClient(uri.Host, uri.Port))
+			{
+				byte[] head = Encoding.ASCII.GetBytes("POST " + uri.AbsolutePath + " HTTP/1.1\r\nHost: localhost\r\n\r\n");
+				raw.GetStream().Write(head, 0, head.Length);
+				Assert.StartsWith("HTTP/1.1 4", new StreamReader(raw.GetStream()).ReadLine());
+			}
+			Get(url + "/time");
 		}
 	}
 }

@@ -35,7 +35,14 @@ public static class WebServerRespondWith
 
 	private static void Status(HttpListenerResponse response, HttpStatusCode code, bool close)
 	{
-		response.StatusCode = (int)code;
+		try
+		{
+			response.StatusCode = (int)code;
+		}
+		catch (ObjectDisposedException)
+		{
+			return; // the listener answered already, e.g. 411 for a POST or PUT without a body
+		}
 		if (close)
 			response.Close();
 	}
