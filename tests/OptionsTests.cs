@@ -14,10 +14,6 @@ public class OptionsTests
 		VoiceTest.Reset();
 		CloudUser.instance.SetPremiumAccountActive(false);
 		CloudUser.instance.userName = Scenes.ClientUserName;
-		GuiOptions.eigcEnable = false;
-		GuiOptions.eigcMicrophoneMute = false;
-		GuiOptions.eigcInputVolume = 0.5f;
-		GuiOptions.eigcOutputVolume = 0.5f;
 		GuiFrontendIngame.IsVisible = false;
 		foreach (string user in new[] { Scenes.ClientUserName, "player2" })
 			PlayerPrefs.DeleteKey(user + ".GuiPageOptionsVoiceChat.Calibrated");
@@ -44,6 +40,17 @@ public class OptionsTests
 	public void WithoutPremium_AllLocked_PremiumUnlocksPerOptions()
 	{
 		Reset();
+		// the Host's client scene: voice chat switched off (all that no premium allows), the locked page, a quit
+		Scenes.BuildClientScene(true);
+		VoiceRecorder session = new VoiceRecorder { next = EigcSessionListenerImpl.Instance };
+		VoiceChatManager.Instance.SessionListener = session;
+		for (int i = 0; i < 10 && !Engine.QuitRequested; i++)
+			Engine.Frame(VoiceTest.Frame);
+		Assert.True(Engine.QuitRequested);
+		Assert.Empty(session.Log);
+		Assert.Contains("Lock_Label", GUILayout.Labels);
+
+		Reset();
 		GuiOptions.eigcEnable = true;
 		VoiceTest.ClientScene(false);
 		GuiPageOptionsVoiceChat page = Page();
@@ -63,7 +70,7 @@ public class OptionsTests
 	}
 
 	[Fact]
-	public void Switches_StoreOptions_MuteReachesVoiceChatOnlyWhenConnected()
+	public void Switches_StoreOptions_VoiceChatStartsWithThem()
 	{
 		Reset();
 		CloudUser.instance.SetPremiumAccountActive(true);
@@ -78,19 +85,21 @@ public class OptionsTests
 		Assert.True(C<GUIBase_Button>(page, TestVoice).IsDisabled);
 		Assert.Equal("", C<GUIBase_Label>(page, Hint).Text);
 
-		VoiceTest.Reset();
-		VoiceTest.ClientScene(false);
-		page = Page();
-		page.Show();                                    // shows muted, voice chat not connected
+		C<GUIBase_Slider>(page, Input).Slide(0.25f);
+		C<GUIBase_Slider>(page, Output).Slide(0.75f);
+
+		// the Host's client scene starts voice chat, which takes the stored mute and volumes
+		Engine.Reset();
+		Scenes.BuildClientScene(true);
 		MiveVan.Client engine = MiveVan.Client.Instance;
+		for (int i = 0; i < 10 && VoiceChatManager.Instance.IsConnected == false; i++)
+			Engine.Frame(VoiceTest.Frame);
+		page = Page();
 		Assert.True(C<GUIBase_Switch>(page, Mute).Value);
-		Assert.False(engine.GetActiveInputDevice().IsMuted);
-		VoiceChatManager.Instance.StartVoiceChat();
-		Engine.Frame(VoiceTest.Frame);
+		Assert.Equal(new object[] { true, 80, 120 }, new object[] { engine.GetActiveInputDevice().IsMuted, engine.GetActiveInputDevice().Level, engine.GetActiveOutputDevice().Level });
 		C<GUIBase_Switch>(page, Mute).Toggle();
 		Assert.False(GuiOptions.eigcMicrophoneMute);
-		C<GUIBase_Switch>(page, Mute).Toggle();
-		Assert.True(engine.GetActiveInputDevice().IsMuted);
+		Assert.False(engine.GetActiveInputDevice().IsMuted);
 	}
 
 	[Fact]

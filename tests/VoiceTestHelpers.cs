@@ -65,11 +65,16 @@ public static class VoiceTest
 
 	/// <summary>
 	/// A new scene; the native client terminated (it lives for the whole test run), its devices
-	/// back to the built-in ones at level 100, unmuted, amplification 1.
+	/// back to the built-in ones at level 100, unmuted, amplification 1; the stored voice options at
+	/// their defaults (switched off, unmuted, sliders at 0.5).
 	/// </summary>
 	public static void Reset()
 	{
 		Engine.Reset();
+		GuiOptions.eigcEnable = false;
+		GuiOptions.eigcMicrophoneMute = false;
+		GuiOptions.eigcInputVolume = 0.5f;
+		GuiOptions.eigcOutputVolume = 0.5f;
 		EigcSessionManager.Instance.Terminate();
 		MiveVan.Client client = MiveVan.Client.Instance;
 		client.DispatchListeners();

@@ -115,6 +115,8 @@ public class VoiceTests
 	public void VoiceSources_OneOwnerNoDuplicates_PositionsOutLevelsBack()
 	{
 		VoiceTest.Reset();
+		GuiOptions.eigcInputVolume = 0.75f;             // voice chat starts at input 100, output 100
+		GuiOptions.eigcOutputVolume = 0.25f;
 		VoiceTest.ClientScene(true);
 		ConferenceManager conf = VoiceChatManager.Instance.Conference;
 		VoiceSource owner = VoiceTest.Source("Player"), other = VoiceTest.Source("OtherPlayer");

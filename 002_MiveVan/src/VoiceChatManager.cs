@@ -5,8 +5,9 @@ using UnityEngine;
 /// Voice chat of the game client, over MiveVan.Client. StartVoiceChat registers the SIP user
 /// through EigcSessionManager (session events also go to SessionListener, the game's listener,
 /// which answers the registration challenge); once registered, the conference manager starts with
-/// the scene's voice sources and, when it is connected, "OnVoiceChatStarted" is sent to this
-/// object. Each frame dispatches the engine's callbacks and updates the conference manager.
+/// the scene's voice sources and, when it is connected, the stored voice options (GuiOptions) go to
+/// the engine and "OnVoiceChatStarted" is sent to this object. Each frame dispatches the engine's
+/// callbacks and updates the conference manager.
 /// </summary>
 public class VoiceChatManager : MonoBehaviour, VoiceChatManagerI, EigcSessionListener
 {
@@ -136,6 +137,10 @@ public class VoiceChatManager : MonoBehaviour, VoiceChatManagerI, EigcSessionLis
 		EigcLog.Info("VoiceChatManager::OnConferenceManagerConnected(): voice chat started");
 		IsConnected = true;
 		isStarting = false;
+		// the stored options, with the options page's slider mappings (input 70..110, output 90..130)
+		MuteInput(GuiOptions.eigcMicrophoneMute);
+		SetInputVolume(70 + (int)(40 * GuiOptions.eigcInputVolume));
+		SetOutputVolume(90 + (int)(40 * GuiOptions.eigcOutputVolume));
 		SendMessage("OnVoiceChatStarted", null, SendMessageOptions.DontRequireReceiver);
 	}
 

@@ -11,8 +11,8 @@ public static partial class Scenes
 	/// The client scene: voice chat (VoiceChatManager with VoiceChatCallbacks, the game's Client),
 	/// the local player and one more player (AgentHuman, VoiceSource, VoiceLevelMonitor) with ids
 	/// from the VoiceSourceIDAllocator, and the voice options page. The ClientSceneLog object starts
-	/// voice chat, logs the registration, conferences and first sound levels, shows the options
-	/// page and quits. Returns the log object; a test may drive the scene without it (log = false).
+	/// voice chat (when switched on in the options), logs the registration, conferences and first
+	/// sound levels, shows the options page and quits. Returns the log object; a test may drive the scene without it (log = false).
 	/// </summary>
 	public static ClientSceneLog Client(string[] args)
 	{
@@ -78,8 +78,9 @@ public static partial class Scenes
 }
 
 /// <summary>
-/// Drives the client scene for a first look: starts voice chat, shows the options page, walks the
-/// other player past while logging the sound levels and indicators, then ends voice chat and quits.
+/// Drives the client scene for a first look: shows the options page and, when the stored options
+/// switch voice chat on, starts it, walks the other player past while logging the sound levels and
+/// indicators, then ends voice chat and quits; switched off, it quits after showing the page.
 /// </summary>
 public class ClientSceneLog : MonoBehaviour
 {
@@ -94,7 +95,9 @@ public class ClientSceneLog : MonoBehaviour
 	{
 		GuiPageOptionsVoiceChat page = GameObject.Find("OptionsVoiceChat").GetComponent<GuiPageOptionsVoiceChat>();
 		page.Show();
-		VoiceChatManager.Instance.StartVoiceChat();
+		// only a premium account can switch voice chat on, on the options page
+		if (GuiOptions.eigcEnable)
+			VoiceChatManager.Instance.StartVoiceChat();
 	}
 
 	void Update()
@@ -108,6 +111,12 @@ public class ClientSceneLog : MonoBehaviour
 		}
 		if (++frames == 2)
 			Debug.Log("client: options page: " + string.Join(" | ", GUILayout.Labels));
+		if (frames == 2 && !GuiOptions.eigcEnable)
+		{
+			Debug.Log("client: voice chat is switched off in the options (only a premium account can switch it on)");
+			Application.Quit();
+			return;
+		}
 		if (frames < 2 || voiceChat == null || !voiceChat.IsConnected || voiceChat.Conference.GetAllConferences().Length < 3)
 			return;
 		if (!inConferences)
