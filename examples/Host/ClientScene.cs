@@ -12,7 +12,8 @@ public static partial class Scenes
 	/// the local player and one more player (AgentHuman, VoiceSource, VoiceLevelMonitor) with ids
 	/// from the VoiceSourceIDAllocator, and the voice options page. The ClientSceneLog object starts
 	/// voice chat (when switched on in the options), logs the registration, conferences and first
-	/// sound levels, shows the options page and quits. Returns the log object; a test may drive the scene without it (log = false).
+	/// sound levels, shows the options page and quits. Returns the log object; a test may drive the
+	/// scene without it (log = false).
 	/// </summary>
 	public static ClientSceneLog Client(string[] args)
 	{
