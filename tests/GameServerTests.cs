@@ -218,6 +218,13 @@ public class GameServerTests
 			Assert.True(RunUntil(() => lobby.Visible.Count == 3, 0.5f, 20));
 			RunUntil(() => false, 0.5f, 20);
 			Assert.Equal(new[] { "False", "True", "False" }, lobby.Visible.Select(v => v.Split('@')[0]));
+
+			// a round that ends with the next one starting at once keeps a single visibility watcher
+			Server.Instance.RoundPause = 0;
+			info.TeamScore[E_Team.Bad] = 0;
+			RunUntil(() => false, 0.5f, 30);
+			LobbyServer link = Server.Instance.GetComponent<LobbyServer>();
+			Assert.Single(link.m_Coroutines, c => c.m_Stack.Last().GetType().Name.Contains("ServerVisibilityWatcher"));
 		}
 	}
 

@@ -144,10 +144,10 @@ public sealed class LobbyKit : IDisposable
 	}
 
 	/// <summary>A player that connects and asks to play <paramref name="game"/> (ping 20 ms to 127.0.0.1).</summary>
-	public LobbyTestPeer Player(string name, string game, int rank = 5, string[] group = null, bool premium = false)
+	public LobbyTestPeer Player(string name, string game, int rank = 5, string[] group = null, bool premium = false, bool voice = false)
 	{
 		LobbyTestPeer p = Peer(false);
-		p.Send("JoinRequest", 1, game, name, name.ToUpper(), rank, premium, false, new[] { "127.0.0.1=20" }, group ?? new string[0]);
+		p.Send("JoinRequest", 1, game, name, name.ToUpper(), rank, premium, voice, new[] { "127.0.0.1=20" }, group ?? new string[0]);
 		// frames of no game time, so no strategy deadline passes while the request is on its way
 		Until(() => Lobby.Players.Values.Any(e => e.UserName == name), "join request of " + name, 0f);
 		return p;

@@ -183,6 +183,50 @@ public class LobbyTests
 		}
 	}
 
+	// While they respect voice chat, these strategies join a running game by its voice majority: with one
+	// player there who does not want voice chat, a request without voice goes in before a voice request.
+	[Theory]
+	[InlineData("NewServersOnly", "newserversonly")]
+	[InlineData("PremiumNodeRelativeRank", "premiumnoderelativerank")]
+	public void HotJoinFollowsTheVoiceMajority(string strategy, string config)
+	{
+		using (LobbyKit kit = new LobbyKit(LobbyKit.GameType("DeathMatch", "dm", strategy, config)))
+		{
+			GameServer server;
+			LobbyTestPeer srv = kit.PrepareServer(9600, out server);
+			LobbyTestPeer ann = kit.Player("ann", "dm");
+			LobbyTestPeer bob = kit.Player("bob", "dm");
+			kit.Until(() => Accepted(ann, bob), "a new game", 0.25f, 400);
+			srv.Send("PlayerConnected", RequestId(ann));
+			srv.Send("PlayerConnected", RequestId(bob));
+			kit.Until(() => server.JoinedPlayers.Count == 2, "both joined");
+			srv.Send("PlayerDisconnected", RequestId(bob));
+			kit.Until(() => server.JoinedPlayers.Count == 1, "bob left");
+
+			LobbyTestPeer cid = kit.Player("cid", "dm", voice: true);
+			LobbyTestPeer dan = kit.Player("dan", "dm");
+			kit.Until(() => Accepted(dan), "dan joined into the game", 0.25f, 200);
+			Assert.Equal(9600, (int)Accept(dan)[2]);
+			Assert.Empty(cid.Got("JoinRequestAccepted"));
+		}
+	}
+
+	// PremiumNodeRank starts an empty server with the larger group; a newbie who asked first stays out of the veterans' game.
+	[Fact]
+	public void PremiumNodeRank_VeteransStartTheirGameWithoutAnEarlierNewbie()
+	{
+		using (LobbyKit kit = new LobbyKit(LobbyKit.GameType("DeathMatch", "dm", "PremiumNodeRank")))
+		{
+			GameServer server;
+			kit.PrepareServer(9700, out server);
+			LobbyTestPeer ned = kit.Player("ned", "dm", rank: 1, premium: true);
+			LobbyTestPeer vic = kit.Player("vic", "dm", rank: 10, premium: true);
+			LobbyTestPeer val = kit.Player("val", "dm", rank: 10, premium: true);
+			kit.Until(() => Accepted(vic, val), "the veterans' game", 0.25f, 100);
+			Assert.Empty(ned.Got("JoinRequestAccepted"));
+		}
+	}
+
 	// Job 5: a ZoneControl game keeps a group on one team and sends the teams to the game server.
 	[Fact]
 	public void ZoneControlSendsTeamsKeepingGroupsTogether()

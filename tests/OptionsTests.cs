@@ -63,8 +63,8 @@ public class OptionsTests
 		Assert.Contains("Lock_Label", GUILayout.Labels);
 
 		CloudUser.instance.SetPremiumAccountActive(true);
-		// the enable switch stays locked while voice chat exists
-		Assert.Equal(new[] { true, false, false, false, false }, Disabled(page));
+		// the enable switch can be used while voice chat exists
+		Assert.Equal(new[] { false, false, false, false, false }, Disabled(page));
 		Assert.Equal(new[] { true, false }, new[] { C<GUIBase_Label>(page, Hint).Widget.Visible, C<GUIBase_Label>(page, Lock).Widget.Visible });
 		Assert.Equal(TextDatabase.instance[2010045], C<GUIBase_Label>(page, Hint).Text);
 	}
@@ -157,8 +157,10 @@ public class OptionsTests
 		Assert.True(C<GUIBase_Button>(again, TestVoice).IsDisabled);
 
 		CloudUser.instance.userName = "player2";
+		GuiOptions.eigcEnable = false;
 		GuiPageOptionsVoiceChat other = Page("OptionsOtherUser");
 		other.Show();
+		Assert.True(C<GUIBase_Switch>(other, Enable).Toggle());   // switched on by the player: this user's first calibration
 		Assert.True(C<GUIBase_Button>(other, TestVoice).IsDisabled);
 	}
 

@@ -34,6 +34,12 @@ public class VoiceTests
 		Assert.Null(voiceChat.Conference);
 		Assert.Equal("Unregistration OK", session.Log[5]);
 		Assert.False(client.IsConferenceActive(client.TeamChatBad));
+
+		// a second listener component goes; the first stays the one listener
+		EigcSessionListenerImpl listener = EigcSessionListenerImpl.Instance;
+		new GameObject("listener copy").AddComponent<EigcSessionListenerImpl>();
+		Engine.Frame(VoiceTest.Frame);
+		Assert.Same(listener, EigcSessionListenerImpl.Instance);
 	}
 
 	[Fact]

@@ -80,6 +80,8 @@ public class WebLobbyStatisticsTests
 			kit.Lobby.GetComponent<WebServerLobbyStatistics>().m_LogRegistry = false; // a group switched off is not there
 			foreach (string id in new[] { "nope", "game-context2", "game-contextx", "node-infonope", "node-info", "registry" })
 				Assert.Equal(HttpStatusCode.NotFound, WebServerTests.Send("GET", url + "/" + id).StatusCode);
+			// the resource's name must be the whole segment
+			Assert.Equal(HttpStatusCode.NotFound, WebServerTests.Send("GET", url + "x/time").StatusCode);
 		}
 	}
 
@@ -106,6 +108,10 @@ public class WebLobbyStatisticsTests
 				Assert.StartsWith("HTTP/1.1 4", new StreamReader(raw.GetStream()).ReadLine());
 			}
 			Get(url + "/time");
+
+			// mapping the resource again is refused, and said so
+			WebServer web = kit.Lobby.GetComponent<WebServer>();
+			Assert.False(WebServerRouteMapper.MapRest("/lobbylobby", kit.Lobby.GetComponent<WebServerLobbyStatistics>(), web));
 		}
 	}
 }

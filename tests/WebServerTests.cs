@@ -101,6 +101,8 @@ public class WebServerTests
 		WebServer server = NewServer(out url);
 		server.AddRoute("/files/{name}.txt", WebServer.RequestMethods.GET, WebServer.RequestHandling.SYNC, c => Answer(c, "name", c.PathParams["name"]));
 		server.AddRoute("/any/{name}", WebServer.RequestMethods.GET | WebServer.RequestMethods.PUT, WebServer.RequestHandling.SYNC, c => Answer(c, "name", c.PathParams["name"]));
+		// the same path for a method it already has is refused
+		Assert.False(server.AddRoute("/any/{other}", WebServer.RequestMethods.PUT, WebServer.RequestHandling.SYNC, c => Answer(c, "other", "")));
 		Engine.Frame(0.02f);
 
 		// a route's extension must be the request's; a route without one takes any or none
@@ -143,6 +145,12 @@ public class WebServerTests
 		Assert.Equal(HttpStatusCode.Unauthorized, Send("DELETE", url + "/elsewhere").StatusCode);
 		Assert.Equal(HttpStatusCode.Unauthorized, Send("GET", url + "/secret/k").StatusCode);
 		Assert.Equal(4, checks);
+
+		// a SYNC default route alone is served too
+		WebServer only = NewServer(out url);
+		only.SetDefaultRoute(WebServer.RequestMethods.GET, WebServer.RequestHandling.SYNC, c => Answer(c, "default", "only"));
+		Engine.Frame(0.02f);
+		Assert.Equal("{\"default\":\"only\"}", Body(Send("GET", url + "/x")));
 		Engine.Reset();
 	}
 
@@ -154,6 +162,7 @@ public class WebServerTests
 		WebServer server = NewServer(out url);
 		int asyncThread = 0;
 		server.AddRoute("/main", WebServer.RequestMethods.GET, WebServer.RequestHandling.SYNC, c => Answer(c, "thread", "" + Thread.CurrentThread.ManagedThreadId));
+		server.AddRoute("/fails", WebServer.RequestMethods.GET, WebServer.RequestHandling.SYNC, c => { throw new InvalidOperationException("handler fails"); });
 		server.AddRoute("/pool", WebServer.RequestMethods.GET, WebServer.RequestHandling.ASYNC, c => {
 			asyncThread = Thread.CurrentThread.ManagedThreadId;
 			Answer(c, "async", "yes");
@@ -167,6 +176,9 @@ public class WebServerTests
 		for (Stopwatch clock = Stopwatch.StartNew(); clock.ElapsedMilliseconds < 10000 && !sync.Wait(10); )
 			Engine.Frame(0.02f);
 		Assert.Equal("{\"thread\":\"" + Thread.CurrentThread.ManagedThreadId + "\"}", Body(sync.Result));
+		// a SYNC handler that throws still ends its request and frees its slot (one slot here)
+		Send("GET", url + "/fails");
+		Assert.Equal("{\"thread\":\"" + Thread.CurrentThread.ManagedThreadId + "\"}", Body(Send("GET", url + "/main")));
 
 		// an ASYNC request is answered with no frame run, on another thread
 		HttpResponseMessage res = Send("GET", url + "/pool", frames: false);

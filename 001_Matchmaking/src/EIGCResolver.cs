@@ -113,6 +113,10 @@ public class EIGCResolver : MonoBehaviour {
 			UnityEngine.Debug.LogWarning("failed to read nslookup output: " + e.ToString());
 			return null;
 		}
+		finally
+		{
+			process.Dispose();
+		}
 
 		UnityEngine.Debug.Log("Got response: " + response);
 

@@ -28,6 +28,7 @@ public class EigcSessionListenerImpl : MonoBehaviour, EigcSessionListener
             if(instance)
             {
                 Destroy(gameObject);
+                return;
             }
             instance=this;
  

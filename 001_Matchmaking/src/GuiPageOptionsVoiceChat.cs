@@ -183,7 +183,7 @@ public class GuiPageOptionsVoiceChat : GuiScreen
         GuiBaseUtils.GetControl<GUIBase_Label>(Layout, LOCK_LABEL, true).Widget.Show(voiceLocked, true);
 
         // enable state
-        GuiBaseUtils.GetControl<GUIBase_Switch>(Layout, ENABLE_SWITCH, true).IsDisabled = voiceLocked || m_VoiceChatManager != null;
+        GuiBaseUtils.GetControl<GUIBase_Switch>(Layout, ENABLE_SWITCH, true).IsDisabled = voiceLocked;
         GuiBaseUtils.GetControl<GUIBase_Switch>(Layout, MUTEINPUT_SWITCH, true).IsDisabled = voiceLocked || !GuiOptions.eigcEnable;
         GuiBaseUtils.GetControl<GUIBase_Slider>(Layout, INPUTVOLUME_SLIDER, true).IsDisabled = voiceLocked || !GuiOptions.eigcEnable;
         GuiBaseUtils.GetControl<GUIBase_Slider>(Layout, OUTPUTVOLUME_SLIDER, true).IsDisabled = voiceLocked || !GuiOptions.eigcEnable;

@@ -237,8 +237,8 @@ public class LobbyServer : UnityEngine.MonoBehaviour {
     void OnGameRoundEnded()
     {
         IsGameRoundRunnig = false;
-        // StopCoroutine by name may not stop a coroutine that was started from an IEnumerator.
-        // Loop exit therefore relies on IsGameRoundRunnig being cleared above.
+        // The watcher is started by name, so StopCoroutine by name stops it even when the next
+        // round starts before it would see IsGameRoundRunnig cleared.
         StopCoroutine("ServerVisibilityWatcher");
         UpdateGameVisibility(false); //make the game invisible AFTER the round has ended since a new round must start immediately as well to keep players occupied
     }
@@ -251,7 +251,7 @@ public class LobbyServer : UnityEngine.MonoBehaviour {
     void OnGameRoundStarted()
     {
         IsGameRoundRunnig = true;
-        StartCoroutine(ServerVisibilityWatcher());  //observes if the game server can be visible or not to the lobby players
+        StartCoroutine("ServerVisibilityWatcher");  //observes if the game server can be visible or not to the lobby players
     }
 
     /// <summary>

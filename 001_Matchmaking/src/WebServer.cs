@@ -162,9 +162,14 @@ public class WebServer : MonoBehaviour
                 break;
             }
         }
+        foreach (WebServerRoute route in m_DefaultRoutes.Values)
+        {
+            if (route.RequestHandling.Equals(RequestHandling.SYNC))
+                needSyncHandling = true;
+        }
 
-        // Update only dequeues SYNC requests. Without SYNC routes or listening slots it stays
-        // disabled.
+        // Update only dequeues SYNC requests. Without SYNC routes or default routes, or without
+        // listening slots, it stays disabled.
         if (needSyncHandling == false || m_MaxActiveContexts <= 0)
             enabled = false;
 
@@ -352,11 +357,17 @@ public class WebServer : MonoBehaviour
             if (item.Key != null)
             {
                 // serving these in the main thread...
-                item.Value(item.Key);
-                // The response is closed after the handler returns, and then a new context is
-                // requested to restore the slot this request held.
-                item.Key.Response.Close();
-                BeginGetContext(this);
+                try
+                {
+                    item.Value(item.Key);
+                }
+                finally
+                {
+                    // The response is closed after the handler returns or throws, and then a new
+                    // context is requested to restore the slot this request held.
+                    item.Key.Response.Close();
+                    BeginGetContext(this);
+                }
             }
         } while (item.Key != null);
     }

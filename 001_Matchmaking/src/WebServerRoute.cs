@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using System;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 /// <summary>
@@ -197,7 +198,8 @@ public class WebServerRoute
 
 			for (int i = 0; i < pathParts.Length; i++)
 			{
-				Regex regex = new Regex(m_PathParts[i]);
+				// A path segment must match whole; the last slot holds the extension patterns.
+				Regex regex = new Regex(i < pathParts.Length - 1 ? "^" + m_PathParts[i] + "$" : m_PathParts[i]);
 
 				if (regex.IsMatch(pathParts[i]))
 				{
@@ -221,7 +223,7 @@ public class WebServerRoute
 
 	public bool HasCommonRoute(WebServerRoute r)
 	{
-		return r.m_PathParts.Equals(m_PathParts) && (r.m_ReqMethods & m_ReqMethods) != 0;
+		return r.m_PathParts.SequenceEqual(m_PathParts) && (r.m_ReqMethods & m_ReqMethods) != 0;
 	}
 
 	public override bool Equals(object obj)

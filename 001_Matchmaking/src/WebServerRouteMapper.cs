@@ -47,7 +47,7 @@ public class WebServerRouteMapper
 				controller.ReadManyRes(context);
 			});
 			
-			result = webServer.AddRoute(path + "/{id}", WebServer.RequestMethods.GET, handling, delegate(WebServerContext context) {
+			result &= webServer.AddRoute(path + "/{id}", WebServer.RequestMethods.GET, handling, delegate(WebServerContext context) {
 				// When the key is absent this is only logged, and the controller is not called.
 				if (context.PathParams.ContainsKey("id"))
 				{
@@ -59,11 +59,11 @@ public class WebServerRouteMapper
 					Debug.LogError("Missing \"id\" key in path parameters for URL " + path);
 				}
 			});
-			result = webServer.AddRoute(path, WebServer.RequestMethods.PUT, handling, delegate(WebServerContext context) {
+			result &= webServer.AddRoute(path, WebServer.RequestMethods.PUT, handling, delegate(WebServerContext context) {
 				controller.UpdateManyRes(context);
 			});
 			
-			result = webServer.AddRoute(path + "/{id}", WebServer.RequestMethods.PUT, handling, delegate(WebServerContext context) {
+			result &= webServer.AddRoute(path + "/{id}", WebServer.RequestMethods.PUT, handling, delegate(WebServerContext context) {
 				if (context.PathParams.ContainsKey("id"))
 				{
 					string id = context.PathParams["id"];
@@ -75,11 +75,11 @@ public class WebServerRouteMapper
 				}
 			});
 			
-			result = webServer.AddRoute(path, WebServer.RequestMethods.DELETE, handling, delegate(WebServerContext context) {
+			result &= webServer.AddRoute(path, WebServer.RequestMethods.DELETE, handling, delegate(WebServerContext context) {
 				controller.DeleteManyRes(context);
 			});
 			
-			result = webServer.AddRoute(path + "/{id}", WebServer.RequestMethods.DELETE, handling, delegate(WebServerContext context) {
+			result &= webServer.AddRoute(path + "/{id}", WebServer.RequestMethods.DELETE, handling, delegate(WebServerContext context) {
 				if (context.PathParams.ContainsKey("id"))
 				{
 					string id = context.PathParams["id"];
@@ -91,10 +91,9 @@ public class WebServerRouteMapper
 				}
 			});
 			
-			result = webServer.AddRoute(path, WebServer.RequestMethods.POST, handling, delegate(WebServerContext context) {
+			result &= webServer.AddRoute(path, WebServer.RequestMethods.POST, handling, delegate(WebServerContext context) {
 				controller.CreateRes(context);
 			});
-			result = true;
 		}
 		return result;
 	}

@@ -127,10 +127,19 @@ namespace UnityEngine
 
 		public Coroutine StartCoroutine(IEnumerator routine)
 		{
-			Coroutine co = new Coroutine { m_Owner = this, m_Name = RoutineName(routine) };
+			Coroutine co = new Coroutine { m_Owner = this };
 			co.m_Stack.Push(routine);
 			m_Coroutines.Add(co);
 			Engine.Step(co);
+			return co;
+		}
+
+		// as in the engine, only a coroutine started by its method's name can be stopped by that name
+		public Coroutine StartCoroutine(string methodName)
+		{
+			IEnumerator routine = (IEnumerator)GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(this, null);
+			Coroutine co = StartCoroutine(routine);
+			co.m_Name = methodName;
 			return co;
 		}
 
@@ -144,14 +153,6 @@ namespace UnityEngine
 		{
 			co.m_Done = true;
 			m_Coroutines.Remove(co);
-		}
-
-		// an iterator's class is named "<Method>d__N"
-		static string RoutineName(IEnumerator routine)
-		{
-			string n = routine.GetType().Name;
-			int end = n.IndexOf('>');
-			return n.StartsWith("<") && end > 0 ? n.Substring(1, end - 1) : n;
 		}
 	}
 

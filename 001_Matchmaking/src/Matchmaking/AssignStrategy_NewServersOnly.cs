@@ -164,8 +164,8 @@ namespace Matchmaking
 
         /// <summary>
         /// Compares the request's voice preference with the server's majority, counting both joined
-        /// players and pending requests. An empty server accepts anyone. A tie (integer count/2)
-        /// counts as voice: with 3 people and 1 voice player, 1 &gt;= 1 expects voice.
+        /// players and pending requests. An empty server accepts anyone. A tie counts as voice:
+        /// with 2 people and 1 voice player, 1 &gt;= 1 expects voice; with 3 and 1 it expects no voice.
         /// </summary>
         bool MatchVoiceChat(JoinGameRequest request, GameServer server)
         {
@@ -187,7 +187,7 @@ namespace Matchmaking
                     ++vcCount;
             }
 
-            bool expect = vcCount >= (count / 2);
+            bool expect = vcCount >= (count / 2.0f);
 
             return (request.Player.PrefferVoiceChat == expect);
         }

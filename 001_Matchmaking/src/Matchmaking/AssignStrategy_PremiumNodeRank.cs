@@ -254,8 +254,8 @@ namespace Matchmaking
 					}
 					else if ( playersCount == 0 )
 					{
-						// On an empty server the first veteran seeds the average;
-						// GetBestCandidates accepts anyone here, so counts and lists can differ.
+						// On an empty server the first veteran seeds the average, as in
+						// GetBestCandidates.
 						isRankMatch = !IsItNewbie(request.Player);
 					}
 					else
@@ -300,7 +300,7 @@ namespace Matchmaking
 					}
 					else if ( playersCount == 0 )
 					{
-						isRankMatch = true;
+						isRankMatch = !IsItNewbie(request.Player);
 					}
 					else
 					{

@@ -313,9 +313,8 @@ namespace Matchmaking
                     voiceChatCount++;
                 }
             }
-            // Integer division: 3 players give 3/2 = 1, so one voice-chat user makes the room
-            // count as preferring voice chat.
-            var preferVoiceChat = voiceChatCount >= playerCount / 2;
+            // At least half: with 3 players one voice-chat user is not enough, with 2 it is.
+            var preferVoiceChat = voiceChatCount >= playerCount / 2.0f;
             return request.Player.PrefferVoiceChat == preferVoiceChat;
         }
 

@@ -210,7 +210,7 @@ namespace Matchmaking
         /// </summary>
         public void PlayerLeftGame(Player player)
         {
-            JoinedPlayers.Remove(player);
+            JoinedPlayers.RemoveAll(e => (e == player));
             JoinedPlayerRecords.RemoveAll(e => (e.JoinedPlayer == player));
         }
 

@@ -196,6 +196,7 @@ namespace Matchmaking
         protected void ParentCanceled()
         {
             CanceledInternal();
+            CallOnChildren(obj => obj.ParentCanceled());
 
             Parent = null;
         }

@@ -113,7 +113,7 @@ namespace Matchmaking
                 if (arg.StartsWith("-performancefactor="))
                 {
                     String[] values = arg.Split('=');
-                    m_PerformanceFactor = Convert.ToSingle(values[1]);
+                    m_PerformanceFactor = Convert.ToSingle(values[1], System.Globalization.CultureInfo.InvariantCulture);
 
                     // The cap scales with the performance factor. A factor of 1.5 with 4 per node
                     // gives 6, and 0.1 with 4 gives 0, which blocks every launch on that node.
