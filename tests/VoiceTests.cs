@@ -219,6 +219,15 @@ public class VoiceTests
 			"Start " + call + " P2P_RINGING RINGING", "Offered sip:" + EigcSessionManager.Instance.SIPUserName + "@localhost " + offered, "Start " + stranger + " P2P_FAILED USER_NOT_FOUND",
 			"Start " + call + " P2P_ACCEPTED OK", "MuteTx " + call + " True OK", "SessionTerminated " + offered,
 			"QosSetup 0 127.0.0.1:7000", "QosNotify 0 10", "QosTerminated 0", "QosError 0 404" }, rec.Log);
+
+		// the client's end ends its conference interface, whose listener hears so
+		TextWriter stdout = Console.Out;
+		StringWriter log = new StringWriter();
+		Console.SetOut(log);
+		EigcSessionManager.Instance.Terminate();
+		Engine.Frame(VoiceTest.Frame);
+		Console.SetOut(stdout);
+		Assert.Contains("ConferenceListener.OnTerminateResponse - code OK", log.ToString());
 	}
 
 	[Fact]

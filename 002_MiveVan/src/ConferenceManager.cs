@@ -380,7 +380,7 @@ public class ConferenceManager : ConferenceManagerI, ConferenceListener
 
 		EigcLog.Info(Time.timeSinceLevelLoad + ": ConferenceManager::RemoveVoiceSource(): Removing voice source " + voiceSource);
 
-		if (voiceSource == OwnerVoiceSource)
+		if (OwnerVoiceSource != null && voiceSource.ID == OwnerVoiceSource.ID)
 		{
 			EigcLog.Info(Time.timeSinceLevelLoad + ": ConferenceManager::RemoveVoiceSource(): Resetting owner voice source");
 			OwnerVoiceSource = null;

@@ -80,7 +80,7 @@ typedef void (*cb_qos)(int index);
 enum {
 	K_CLIENT_INIT, K_CLIENT_TERMINATED, K_STATUS, K_RECORDING_DONE, K_PLAYBACK_DONE,
 	K_REGISTRATION, K_UNREGISTRATION, K_CHALLENGE,
-	K_CONF_INIT, K_CONF_REGISTER, K_CONF_UNREGISTER, K_CONF_JOIN, K_CONF_LEAVE, K_CONF_PARTICIPANT,
+	K_CONF_INIT, K_CONF_TERMINATE, K_CONF_REGISTER, K_CONF_UNREGISTER, K_CONF_JOIN, K_CONF_LEAVE, K_CONF_PARTICIPANT,
 	K_CONF_TX, K_CONF_RX, K_CONF_EVENT, K_CONF_TEXT,
 	K_P2P_OFFERED, K_P2P_TERMINATED, K_P2P_START, K_P2P_MUTE_TX, K_P2P_MUTE_RX,
 	K_QOS_SETUP, K_QOS_TIMEOUT, K_QOS_ERROR, K_QOS_NOTIFY, K_QOS_TERMINATED, K_QOS_GENERAL_ERROR,
@@ -141,7 +141,7 @@ static void deliver(Pending *p)
 	if (!f)
 		return;
 	switch (p->kind) {
-	case K_CLIENT_INIT: case K_REGISTRATION: case K_UNREGISTRATION: case K_CONF_INIT:
+	case K_CLIENT_INIT: case K_REGISTRATION: case K_UNREGISTRATION: case K_CONF_INIT: case K_CONF_TERMINATE:
 		((cb_code)f)(p->code); break;
 	case K_CLIENT_TERMINATED: case K_RECORDING_DONE: case K_PLAYBACK_DONE:
 		((cb_void)f)(); break;
@@ -395,6 +395,8 @@ EXPORT void terminateClient(void)
 {
 	logf_("terminateClient", NULL);
 	clear_queue();
+	if (conference_initialised) /* the conference interface ends with the client */
+		queue(K_CONF_TERMINATE, 0, 0, 0, RC_OK, NULL, NULL, 0);
 	initialised = registered = challenge_pending = conference_initialised = 0;
 	p2p_initialised = qos_initialised = 0;
 	user[0] = challenged_user[0] = 0;
@@ -965,6 +967,7 @@ EXPORT void sendTextMessage(uint32_t conf_id, uint32_t to_id, const char *text)
 }
 
 EXPORT void SetSubscriber_OnInitResponse(cb_code f) { subscribers[K_CONF_INIT] = (void *)f; }
+EXPORT void SetSubscriber_OnTerminateResponse(cb_code f) { subscribers[K_CONF_TERMINATE] = (void *)f; }
 EXPORT void SetSubscriber_OnConferenceRegister(cb_conf_req_code f) { subscribers[K_CONF_REGISTER] = (void *)f; }
 EXPORT void SetSubscriber_OnConferenceUnregister(cb_conf_code f) { subscribers[K_CONF_UNREGISTER] = (void *)f; }
 EXPORT void SetSubscriber_OnConferenceJoin(cb_conf_code f) { subscribers[K_CONF_JOIN] = (void *)f; }

@@ -89,6 +89,9 @@ namespace MiveVan
             NativeInterface.mOnInitResponse = ConferenceCallback_OnInitResponse;
             NativeInterface.SetSubscriber_OnInitResponse(NativeInterface.mOnInitResponse);
 
+            NativeInterface.mOnTerminateResponse = ConferenceCallback_OnTerminateResponse;
+            NativeInterface.SetSubscriber_OnTerminateResponse(NativeInterface.mOnTerminateResponse);
+
             NativeInterface.mOnConferenceRegister = ConferenceCallback_OnConferenceRegister;
             NativeInterface.SetSubscriber_OnConferenceRegister(NativeInterface.mOnConferenceRegister);
 

@@ -135,6 +135,7 @@ internal static class NativeInterface
     public static OnRegistrationChallenge mOnRegistrationChallenge;
 
     public static OnInitResponse mOnInitResponse;
+    public static OnTerminateResponse mOnTerminateResponse;
     public static OnConferenceRegister mOnConferenceRegister;
     public static OnConferenceUnregister mOnConferenceUnregister;
     public static OnConferenceJoin mOnConferenceJoin;
@@ -389,6 +390,9 @@ internal static class NativeInterface
 
     [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     internal static extern void SetSubscriber_OnInitResponse(OnInitResponse callback);
+
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
+    internal static extern void SetSubscriber_OnTerminateResponse(OnTerminateResponse callback);
 
     [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     internal static extern void SetSubscriber_OnConferenceRegister(OnConferenceRegister callback);
