@@ -1,4 +1,4 @@
-// Issue 8: the cloud account actions on the cloud service stand-in, and EIGCResolver through the
+// The cloud account actions on the cloud service stand-in, and EIGCResolver through the
 // nslookup stand-in.
 using System;
 using System.Collections.Generic;

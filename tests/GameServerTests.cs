@@ -97,7 +97,7 @@ public class GameServerTests
 	}
 
 	[Fact]
-	public void Job1_LaunchedWithRemotePid_SendsServerLaunchedThenGameLaunched()
+	public void LaunchedWithRemotePid_SendsServerLaunchedThenGameLaunched()
 	{
 		using (GsLobby lobby = new GsLobby())
 		{
@@ -114,7 +114,7 @@ public class GameServerTests
 	[Theory]
 	[InlineData("-remotepid=0")]
 	[InlineData("-lobbyip=127.0.0.1")]
-	public void Job1_WithoutRemotePid_NeverConnects(string arg)
+	public void WithoutRemotePid_NeverConnects(string arg)
 	{
 		using (GsLobby lobby = new GsLobby())
 		{
@@ -126,7 +126,7 @@ public class GameServerTests
 	}
 
 	[Fact]
-	public void Job2_LaunchGame_StartsTypeWithParams_TeamAllocationOnlyFromLobby()
+	public void LaunchGame_StartsTypeWithParams_TeamAllocationOnlyFromLobby()
 	{
 		using (GsLobby lobby = new GsLobby())
 		{
@@ -158,7 +158,7 @@ public class GameServerTests
 	}
 
 	[Fact]
-	public void Job3_PlayersJoiningAndLeaving_AreReportedByJoinRequest()
+	public void PlayersJoiningAndLeaving_AreReportedByJoinRequest()
 	{
 		using (GsLobby lobby = new GsLobby())
 		{
@@ -179,7 +179,7 @@ public class GameServerTests
 	}
 
 	[Fact]
-	public void Job4_DeathMatch_HiddenNearTheEnd_ShownForTheNextRound()
+	public void DeathMatch_HiddenNearTheEnd_ShownForTheNextRound()
 	{
 		using (GsLobby lobby = new GsLobby())
 		{
@@ -229,7 +229,7 @@ public class GameServerTests
 	}
 
 	[Fact]
-	public void Job5_ServerInvisible_QuitsOnceGameplayIsUnhealthy()
+	public void ServerInvisible_QuitsOnceGameplayIsUnhealthy()
 	{
 		using (GsLobby lobby = new GsLobby())
 		{
@@ -288,7 +288,7 @@ public class GameServerTests
 	}
 
 	[Fact]
-	public void Job6_TypedGameTypeLine_SwitchesTheRunningHost()
+	public void TypedGameTypeLine_SwitchesTheRunningHost()
 	{
 		string host = Path.Combine(AppContext.BaseDirectory, "Host.dll");
 		ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
@@ -334,7 +334,7 @@ public class GameServerTests
 	}
 
 	[Fact]
-	public void Job7_ServerMonitor_ShowsMachineNameAndRealReadings()
+	public void ServerMonitor_ShowsMachineNameAndRealReadings()
 	{
 		Engine.Reset();
 		Scenes.GameServer(new[] { "gameserver" }, new StringReader(""), TextWriter.Null);

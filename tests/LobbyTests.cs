@@ -11,7 +11,7 @@ public class LobbyTests
 	static JsonData Accept(LobbyTestPeer player) { return player.Got("JoinRequestAccepted")[0]; }
 	static int RequestId(LobbyTestPeer player) { return (int)Accept(player)[3]; }
 
-	// Job 1 and the README's try: `Host lobby` starts a real game server through uZone, it registers
+	// The README's try: `Host lobby` starts a real game server through uZone, it registers
 	// and is prepared for dm, and two players asking for dm are told the same server.
 	[Fact]
 	public void LobbyPreparesARealGameServerAndSendsTwoPlayersToIt()
@@ -77,7 +77,7 @@ public class LobbyTests
 		}
 	}
 
-	// Job 2: prelaunching fills a node up to its target, within its scaled cap (4 x 0.5); boots that do not finish in 60 s are stopped and replaced.
+	// Prelaunching fills a node up to its target, within its scaled cap (4 x 0.5); boots that do not finish in 60 s are stopped and replaced.
 	[Theory]
 	[InlineData(3, 2)] // the cap limits
 	[InlineData(1, 1)] // the target limits
@@ -101,7 +101,7 @@ public class LobbyTests
 		}
 	}
 
-	// Job 3: a join request is assigned by the strategy; the player who never reaches the server is told it failed.
+	// A join request is assigned by the strategy; the player who never reaches the server is told it failed.
 	[Fact]
 	public void PlayersAreToldTheirServerAndAMissedConnectTimesOut()
 	{
@@ -151,7 +151,7 @@ public class LobbyTests
 		}
 	}
 
-	// Job 4: each strategy, chosen by config, starts a new game by its own timing rules, then adds a later player to it.
+	// Each strategy, chosen by config, starts a new game by its own timing rules, then adds a later player to it.
 	[Theory]
 	[InlineData("ByRankSimple", "", 5f, 6f)]
 	[InlineData("LaResistance", "laresistance", 60f, 61f)]
@@ -227,7 +227,7 @@ public class LobbyTests
 		}
 	}
 
-	// Job 5: a ZoneControl game keeps a group on one team and sends the teams to the game server.
+	// A ZoneControl game keeps a group on one team and sends the teams to the game server.
 	[Fact]
 	public void ZoneControlSendsTeamsKeepingGroupsTogether()
 	{
@@ -249,7 +249,7 @@ public class LobbyTests
 		}
 	}
 
-	// Job 6 (and mend 6): game server reports update the lobby; running servers hide after the
+	// Game server reports update the lobby; running servers hide after the
 	// configured interval (never in develop mode); empty ones are sent Unmanaged; leavers are dropped.
 	[Theory]
 	[InlineData(false)]

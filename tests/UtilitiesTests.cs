@@ -1,4 +1,4 @@
-// Issue 9: the client utilities: purchase journals, hashes, the Facebook wrapper over the Prime31
+// The client utilities: purchase journals, hashes, the Facebook wrapper over the Prime31
 // stand-in, DataLogger, CubeRotator and FinalBoss.
 using System;
 using System.Collections;

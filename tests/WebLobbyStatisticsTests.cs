@@ -32,7 +32,7 @@ public class WebLobbyStatisticsTests
 	}
 
 	[Fact]
-	public void Job1_CollectionHasEveryFigureOfTheRunningLobby()
+	public void CollectionHasEveryFigureOfTheRunningLobby()
 	{
 		using (LobbyKit kit = Lobby(out string url))
 		{
@@ -61,7 +61,7 @@ public class WebLobbyStatisticsTests
 	}
 
 	[Fact]
-	public void Job2_EachPartByIdAndUnknownPartsAre404()
+	public void EachPartByIdAndUnknownPartsAre404()
 	{
 		using (LobbyKit kit = Lobby(out string url))
 		{
@@ -86,7 +86,7 @@ public class WebLobbyStatisticsTests
 	}
 
 	[Fact]
-	public void Job3_WritesAreNotAllowedOnlyGetIs()
+	public void WritesAreNotAllowedOnlyGetIs()
 	{
 		using (LobbyKit kit = Lobby(out string url))
 		{

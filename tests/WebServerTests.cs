@@ -76,7 +76,7 @@ public class WebServerTests
 	}
 
 	[Fact]
-	public void Job4_MapSimpleHandsRouteWithParamsToController()
+	public void MapSimpleHandsRouteWithParamsToController()
 	{
 		Engine.Reset();
 		string url;
