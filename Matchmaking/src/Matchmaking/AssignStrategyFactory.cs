@@ -14,10 +14,10 @@ namespace Matchmaking
         /// </summary>
         public static AssignStrategy Create(string typeName, string configName, GameTypeContext context)
         {
-            Creator m = null;
-            if (Creators.TryGetValue(typeName, out m))
+            Creator creator = null;
+            if (Creators.TryGetValue(typeName, out creator))
             {
-                return m.Create(configName, context);
+                return creator.Create(configName, context);
             }
             else
             {

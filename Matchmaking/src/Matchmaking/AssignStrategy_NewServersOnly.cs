@@ -206,17 +206,17 @@ namespace Matchmaking
         /// </summary>
         protected List<JoinGameRequest> GetBestCandidates(GameServer server, List<JoinGameRequest> requests, Preferences prefs, int maxPlayerCount)
         {
-            int add = maxPlayerCount;
+            int remainingSlots = maxPlayerCount;
             List<JoinGameRequest> newPlayers = new List<JoinGameRequest>();
             float timeNow = TimeNow;
             foreach (JoinGameRequest request in requests)
             {
-                int sum = request.PlayerCount;
-                if (add >= sum && DoesMatchPrefs(prefs, timeNow, request, server))
+                int playerCount = request.PlayerCount;
+                if (remainingSlots >= playerCount && DoesMatchPrefs(prefs, timeNow, request, server))
                 {
                     newPlayers.Add(request);
-                    add -= sum;
-                    if (add == 0)
+                    remainingSlots -= playerCount;
+                    if (remainingSlots == 0)
                         break;
                 }
             }

@@ -298,7 +298,7 @@ namespace Matchmaking
                 return true;
             }
             
-            int voiceChatCount = 0;;
+            int voiceChatCount = 0;
             foreach (var player in server.JoinedPlayers)
             {
                 if ( player.PrefferVoiceChat )

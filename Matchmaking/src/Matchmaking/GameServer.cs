@@ -152,7 +152,7 @@ namespace Matchmaking
         {
             get
             {
-                if (Process != null && !(Process.Instance == null))
+                if (Process != null && Process.Instance != null)
                     return Process.Instance.ip;
                 return Peer.endpoint.Address.ToString();
             }

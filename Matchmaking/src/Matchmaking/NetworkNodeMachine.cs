@@ -117,7 +117,7 @@ namespace Matchmaking
 
                     // The cap scales with the performance factor. A factor of 1.5 with 4 per node
                     // gives 6, and 0.1 with 4 gives 0, which blocks every launch on that node.
-                    m_MaxProcessCount = (int)Math.Round((double)(m_PerformanceFactor * LobbyLobby.Conf.MaxProcessesPerNetworkNode));
+                    m_MaxProcessCount = (int)Math.Round(m_PerformanceFactor * LobbyLobby.Conf.MaxProcessesPerNetworkNode);
                 }
                 if (arg.StartsWith("-nodename="))
                 {

@@ -229,9 +229,9 @@ namespace Matchmaking
             public RemoteProcess Process;
             public GameServer Server;
 
-            public ProcessToServerCorrelation(int id, RemoteProcess process)
+            public ProcessToServerCorrelation(int requestId, RemoteProcess process)
             {
-                RequestId = id;
+                RequestId = requestId;
                 Process = process;
                 Server = null;
             }
