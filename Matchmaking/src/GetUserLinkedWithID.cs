@@ -17,19 +17,19 @@ public class GetUserLinkedWithID : DefaultCloudAction
     protected override CloudServices.AsyncOpResult GetCloudAsyncOp()
     {
 		string accountType = acctKind.ToString ();
-		string deviceID = null;
-		// Only Facebook and Guest map to an ID field name. Any other kind leaves deviceID null,
+		string idType = null;
+		// Only Facebook and Guest map to an ID field name. Any other kind leaves idType null,
 		// and no request is made.
 		switch (acctKind) {
 			case E_UserAcctKind.Facebook:
-				deviceID = "FacebookID";
+				idType = "FacebookID";
 				break;
 			case E_UserAcctKind.Guest:
-				deviceID = "DeviceID";
+				idType = "DeviceID";
 				break;
 		}
-		if (!string.IsNullOrEmpty (accountType) && !string.IsNullOrEmpty (deviceID)) {
-			return CloudServices.GetInstance ().GetUserLinkedWithID (id, deviceID, accountType, null);
+		if (!string.IsNullOrEmpty (accountType) && !string.IsNullOrEmpty (idType)) {
+			return CloudServices.GetInstance ().GetUserLinkedWithID (id, idType, accountType, null);
 		}
 		return null;
     }

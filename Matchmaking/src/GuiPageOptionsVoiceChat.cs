@@ -21,7 +21,7 @@ public class GuiPageOptionsVoiceChat : GuiScreen
     /// Proximity conference handle toggled on around calibration and explicitly toggled off
     /// afterwards.
     /// </summary>
-    private Conference m_Proximity = new Conference(1, 0);
+    private Conference m_Proximity = new Conference(Client.ProximityConferenceID, 0);
 
     protected override void OnViewShow()
     {

@@ -317,13 +317,13 @@ public class LobbyServer : UnityEngine.MonoBehaviour {
     /// </summary>
     bool IsGameNearlyDone_DeathMatch()
     {
-        float galf_mission_duration = (this.GameInfo.GameSetup as DeathMatchInfo).TimeLimit;
-        float time_left = this.GameInfo.RoundStartTime + galf_mission_duration - UnityEngine.Time.timeSinceLevelLoad;
+        float mission_duration = (this.GameInfo.GameSetup as DeathMatchInfo).TimeLimit;
+        float time_left = this.GameInfo.RoundStartTime + mission_duration - UnityEngine.Time.timeSinceLevelLoad;
         float nearly_done_time = Done_DM_Time;
 
         //The time before mission end when the game server is considered done can not exceed half the length of the mission (mission time)
-        if (galf_mission_duration / 2 < nearly_done_time)
-            nearly_done_time = galf_mission_duration / 2;
+        if (mission_duration / 2 < nearly_done_time)
+            nearly_done_time = mission_duration / 2;
         
         return (time_left < nearly_done_time);
     }
@@ -545,8 +545,7 @@ public class LobbyServer : UnityEngine.MonoBehaviour {
 
     private string GetServerDescription()
     {
-        string description = Server.GetGameTypeShortcutName(Server.Instance.GameInfo.GameType);
-        return description;
+        return Server.GetGameTypeShortcutName(Server.Instance.GameInfo.GameType);
     }
 
 

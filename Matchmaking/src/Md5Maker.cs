@@ -30,24 +30,23 @@ public class Md5Maker
             
                 UInt32 nonceCount = 0xffffffff;
 
-                // pwBytes holds the user name and unBytes the password. ASCII encoding turns
-                // non-ASCII characters into '?', while the later rounds use UTF-8.
-                byte[] pwBytes = Encoding.ASCII.GetBytes(userName);
-                byte[] unBytes = Encoding.ASCII.GetBytes(password);
+                // ASCII encoding turns non-ASCII characters into '?', while the later rounds use UTF-8.
+                byte[] userNameBytes = Encoding.ASCII.GetBytes(userName);
+                byte[] passwordBytes = Encoding.ASCII.GetBytes(password);
                 byte[] nonceBytes = BitConverter.GetBytes(nonce);
                 byte[] nonceCountBytes = BitConverter.GetBytes(nonceCount);
             
                 // Length is password bytes + name bytes + 4 + 1 + 4. For example, a 3-char
                 // password and 5-char name give 17 bytes. The nonce fields are all-zero and
                 // all-0xff bytes, so byte order does not change them.
-                byte[] buffer = new byte[unBytes.Length + pwBytes.Length + nonceBytes.Length + 1 + nonceCountBytes.Length];
+                byte[] buffer = new byte[passwordBytes.Length + userNameBytes.Length + nonceBytes.Length + 1 + nonceCountBytes.Length];
 
                 // The password goes in first, then the name. Swapping the order changes the hash.
-                Buffer.BlockCopy(unBytes, 0, buffer, offset, unBytes.Length);
-                offset += unBytes.Length;
+                Buffer.BlockCopy(passwordBytes, 0, buffer, offset, passwordBytes.Length);
+                offset += passwordBytes.Length;
             
-                Buffer.BlockCopy(pwBytes, 0, buffer, offset, pwBytes.Length);
-                offset += pwBytes.Length;
+                Buffer.BlockCopy(userNameBytes, 0, buffer, offset, userNameBytes.Length);
+                offset += userNameBytes.Length;
             
                 Buffer.BlockCopy(nonceBytes, 0, buffer, offset, nonceBytes.Length);
                 offset += nonceBytes.Length;

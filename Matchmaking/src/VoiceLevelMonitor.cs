@@ -4,7 +4,7 @@ using UnityEngine;
 public class VoiceLevelMonitor : MonoBehaviour {
 
     public GameObject indicatorIcon;
-    private GameObject myPrefab1;
+    private GameObject indicator;
 
     VoiceSource voiceSource;
     AgentHuman player;
@@ -49,7 +49,7 @@ public class VoiceLevelMonitor : MonoBehaviour {
 
             if (voiceSource != null)
             {
-                myPrefab1 = Instantiate(indicatorIcon) as GameObject;
+                indicator = Instantiate(indicatorIcon) as GameObject;
                 baseSize = new Vector3(0.5f, 0.5f, 0.5f);
 
                
@@ -86,7 +86,7 @@ public class VoiceLevelMonitor : MonoBehaviour {
             Vector3 newPosition = player.EyePosition;
             // The indicator floats half a unit above the player's eyes.
             newPosition.y += 0.5f;
-            myPrefab1.transform.position = newPosition;
+            indicator.transform.position = newPosition;
     
     
             if (voiceSource.SoundLevel > maxDetectedLevel)
@@ -111,7 +111,7 @@ public class VoiceLevelMonitor : MonoBehaviour {
                     // Level scaled between the quietest and loudest nonzero levels seen. For
                     // example, min 20, max 220 and level 120 give 0.5, so the icon scale is 0.25.
                     // Silence gives scale 0.
-                    currentValue = (float)(voiceSource.SoundLevel - minDetectedLevel) / (float)(maxDetectedLevel - minDetectedLevel);
+                    currentValue = (float)(voiceSource.SoundLevel - minDetectedLevel) / (maxDetectedLevel - minDetectedLevel);
                 }
                 else
                 {
@@ -119,7 +119,7 @@ public class VoiceLevelMonitor : MonoBehaviour {
                 }
            }
 
-           myPrefab1.transform.localScale = baseSize * currentValue;
+           indicator.transform.localScale = baseSize * currentValue;
  
         }
 
@@ -133,19 +133,19 @@ public class VoiceLevelMonitor : MonoBehaviour {
     void Deactivate()
     {
         
-        Destroy(myPrefab1);
+        Destroy(indicator);
         this.initialized = false;
     }
 
     void OnDestroy()
     {
-        Destroy(myPrefab1);
+        Destroy(indicator);
         this.initialized = false;
     }
 
     void OnStop()
     {
-        Destroy(myPrefab1);
+        Destroy(indicator);
         this.initialized = false;
     }
 

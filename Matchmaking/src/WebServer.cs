@@ -205,7 +205,7 @@ public class WebServer : MonoBehaviour
             // when this returns we have something to use
             HttpListenerContext context = listener.EndGetContext(result);
 
-            bool isValid = true;
+            bool rearmListener = true;
             if (context != null)
             {
                 string[] path_parts = WebServerRoute.PreprocessPath(context.Request.RawUrl);
@@ -287,7 +287,7 @@ public class WebServer : MonoBehaviour
                     // A SYNC request does not re-arm the listener here. Update calls
                     // BeginGetContext after the handler runs, so queued requests still count
                     // against m_MaxActiveContexts.
-                    isValid = false;
+                    rearmListener = false;
                     KeyValuePair<WebServerContext, Action<WebServerContext>> toEnqueue
                         = new KeyValuePair<WebServerContext, Action<WebServerContext>>(
                             webContext, selectedRoute.Handler);
@@ -301,7 +301,7 @@ public class WebServer : MonoBehaviour
                 }
             }
 
-            if (isValid)
+            if (rearmListener)
             {
                 BeginGetContext(serverData);
             }
