@@ -441,7 +441,7 @@ public class ConferenceManager : ConferenceManagerI, ConferenceListener
 
 		MiveVan.Client.Instance.GetConferenceInterface().SetListenerProperties(
 			ToEIGCPosition(OwnerVoiceSource.Position), 
-			ToEIGCVector(new Vector3(0, 0, 0)), 
+			ToEIGCVector(Vector3.zero), 
 			ToEIGCVector(OwnerVoiceSource.Direction), 
 			ToEIGCVector(upDirection));
 	}
@@ -468,7 +468,7 @@ public class ConferenceManager : ConferenceManagerI, ConferenceListener
 			Position position			= ToEIGCPosition(voiceSource.Position);
 			// Velocity is always sent as zero. Only position, direction, gain and ID come from the
 			// voice source.
-			MiveVan.Vector velocity = ToEIGCVector(new Vector3(0, 0, 0));
+			MiveVan.Vector velocity = ToEIGCVector(Vector3.zero);
 			MiveVan.Vector direction = ToEIGCVector(voiceSource.Direction);
 
 			SoundSource soundSource = new SoundSource(position, velocity, direction, voiceSource.Gain, voiceSource.ID);
@@ -514,13 +514,12 @@ public class ConferenceManager : ConferenceManagerI, ConferenceListener
 		// Whole hours since 1970-01-01 UTC, truncated. 36.9 hours after that moment gives 36, so
 		// keys created within the same hour get the same time input.
 		uint now = (uint)(DateTime.UtcNow - start).TotalHours;
-		ConferenceKey key = ConferenceKey.CreateKey(
+		return ConferenceKey.CreateKey(
 			EigcSessionManager.Instance.SIPUserName,
 			EigcSessionManager.Instance.UserPassword,
 			EigcSessionManager.Instance.SSRC,
 			0,
 			now);
-		return key;
 	}
 
 	//Implemented methods

@@ -75,9 +75,9 @@ public class EigcSessionManager : EigcSessionManagerI, ClientListener, UserListe
 		MiveVan.Client.Instance.Terminate();
 	}
 
-	public void EnableEIGCNativeEigcLogging(bool res)
+	public void EnableEIGCNativeEigcLogging(bool enable)
 	{
-		MiveVan.Client.Instance.SetProperty("eigc.log", res ? "1" : "0");
+		MiveVan.Client.Instance.SetProperty("eigc.log", enable ? "1" : "0");
 	}
 
 	void RegisterChallenge()

@@ -30,6 +30,6 @@ public interface EigcSessionManagerI
 	 * Clean-up of resources can take seconds.
 	 */
 	void Terminate();
-	void EnableEIGCNativeEigcLogging(bool res);
+	void EnableEIGCNativeEigcLogging(bool enable);
 
 }

@@ -23,8 +23,7 @@ public class VoiceSourceIDAllocator : MonoBehaviour
 
     public uint AllocateID()
     {
-        uint idToReturn = idAllocator.AllocateID();
-        return idToReturn;
+        return idAllocator.AllocateID();
     }
 
     public void DeallocateID(uint ID)

@@ -374,14 +374,14 @@ namespace MiveVan
 
         /********** EIGC PersonToPerson Callbacks **********/
         [MonoPInvokeCallback(typeof(NativeInterface.OnSessionOffered))]
-        private static void PersonToPersonCallback_OnSessionOffered(string sessionId, uint instId)
+        private static void PersonToPersonCallback_OnSessionOffered(string caller, uint instId)
         {
-            // This is the only person-to-person callback that carries the string sessionId. The
+            // This is the only person-to-person callback that carries the caller string. The
             // later ones identify the session by instId alone, so any mapping between the two has
             // to be recorded from here.
             if (PersonToPersonCallbackListener != null)
             {
-                PersonToPersonCallbackListener.OnSessionOffered(sessionId, instId);
+                PersonToPersonCallbackListener.OnSessionOffered(caller, instId);
             }
         }
 

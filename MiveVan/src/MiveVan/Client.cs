@@ -17,7 +17,7 @@ namespace MiveVan
         UserInterface userInterface = new UserInterface();
         SupervisionInterface supervisionInterface = new SupervisionInterface();
 
-        QualityOfServiceInterface mgaInterface = new QualityOfServiceInterface();
+        QualityOfServiceInterface qualityOfServiceInterface = new QualityOfServiceInterface();
 
         private Client() {}
 
@@ -90,7 +90,7 @@ namespace MiveVan
         /// <returns>The Quality of Service interface object.</returns>
         public QualityOfServiceInterface GetQualityOfServiceInterface()
         {
-            return this.mgaInterface;
+            return this.qualityOfServiceInterface;
         }
 
         /// <summary>

@@ -57,7 +57,7 @@ internal static class NativeInterface
     public delegate void OnTextMessage(uint confId, uint senderId, string text);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    public delegate void OnRegistrationChallenge(string caller, ResponseCode code);
+    public delegate void OnRegistrationChallenge(string authorize, ResponseCode code);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void OnRegistrationResponse(ResponseCode code);

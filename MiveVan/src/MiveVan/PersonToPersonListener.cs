@@ -26,7 +26,7 @@ namespace MiveVan
 		// <summary>
 		// Called when Session setup ringing, session is accepted, rejected,
 		// the remote party is busy or session setup failed.
-		// sesstionEvent is set to PPEvent.P2P_ACCEPTED
+		// sesstionEvent is set to StartSessionEvent.P2P_ACCEPTED
 		// if the session setup is succesfull.
 		// responseCode will hold error code.
 		// </summary>
